@@ -1,0 +1,37 @@
+namespace WelbeTec.Service.Proxy;
+
+internal readonly record struct WebSocketPumpTerminal(WebSocketPumpDirection Direction, WebSocketPumpOutcome Outcome);
+
+/// <summary>
+/// Records whichever pump finishes first; later completions are ignored by TrySetResult.
+/// </summary>
+internal sealed class WebSocketPumpCompletionFence
+{
+    /// <summary>
+    /// Continuations run asynchronously so a waiter on FirstTerminal does not run inline inside the
+    /// finishing pump.
+    /// </summary>
+    private readonly TaskCompletionSource<WebSocketPumpTerminal> _firstTerminal =
+        new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    internal Task<WebSocketPumpTerminal> FirstTerminal => _firstTerminal.Task;
+
+    internal async Task<WebSocketPumpOutcome> RunAsync(WebSocketPumpDirection direction, Func<Task<WebSocketPumpOutcome>> startPump)
+    {
+        var outcome = await startPump();
+        _firstTerminal.TrySetResult(new WebSocketPumpTerminal(direction, outcome));
+        return outcome;
+    }
+}
+
+internal readonly record struct WebSocketPumpCompletion(
+    WebSocketPumpOutcome UpstreamToDownstream,
+    WebSocketPumpOutcome DownstreamToUpstream,
+    WebSocketPumpDirection FirstDirection)
+{
+    /// <summary>
+    /// Any direction other than UpstreamToDownstream maps to the downstream outcome.
+    /// </summary>
+    internal WebSocketPumpOutcome FirstOutcome =>
+        FirstDirection != WebSocketPumpDirection.UpstreamToDownstream ? DownstreamToUpstream : UpstreamToDownstream;
+}
