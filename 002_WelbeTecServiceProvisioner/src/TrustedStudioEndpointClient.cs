@@ -53,14 +53,6 @@ internal sealed record StudioSnapshotDiagnostic(
     StudioSnapshotContext? Context,
     IReadOnlyList<StudioSnapshotProcess> Processes);
 
-internal sealed record StudioSnapshotContext(
-    int ProcessId,
-    string CreationId,
-    int SessionId,
-    bool LocalService,
-    bool Unimpersonated,
-    bool RegisteredScmProcess);
-
 /// <summary>
 /// Each process may list zero or more endpoints; Version is nullable.
 /// </summary>
@@ -71,4 +63,3 @@ internal sealed record StudioSnapshotProcess(
     string? Version,
     IReadOnlyList<StudioSnapshotEndpoint> Endpoints);
 
-internal sealed record StudioSnapshotEndpoint(string Host, int Port);

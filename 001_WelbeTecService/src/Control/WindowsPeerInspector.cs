@@ -8,6 +8,22 @@ namespace WelbeTec.Service.Control;
 
 internal sealed record ServicePeerSignature(string Thumbprint, string Publisher);
 
+/// <summary>
+/// The Windows calls the peer inspector makes, one member a stage, so each failing step maps to
+/// its own authentication failure stage.
+/// </summary>
+internal interface IWindowsPeerInspectionPlatform
+{
+    void RunAsClient(NamedPipeServerStream pipe, PipeStreamImpersonationWorker worker);
+    bool TryGetClientProcessId(NamedPipeServerStream pipe, out uint processId);
+    bool TryGetSessionId(uint processId, out uint sessionId);
+    string GetCurrentUserSid();
+    SafeProcessHandle OpenProcess(uint processId);
+    string GetProcessImagePath(SafeProcessHandle process);
+    string HashExecutable(string path);
+    ServicePeerSignature VerifyExecutableSigner(SafeProcessHandle process, string path);
+}
+
 internal sealed class ServiceSignerAnchor : IServiceSignerAnchor
 {
     /// <summary>

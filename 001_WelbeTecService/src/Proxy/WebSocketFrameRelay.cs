@@ -35,3 +35,20 @@ internal readonly record struct WebSocketPumpCompletion(
     internal WebSocketPumpOutcome FirstOutcome =>
         FirstDirection != WebSocketPumpDirection.UpstreamToDownstream ? DownstreamToUpstream : UpstreamToDownstream;
 }
+
+internal enum WebSocketPumpDirection
+{
+    UpstreamToDownstream,
+    DownstreamToUpstream
+}
+
+/// <summary>
+/// How one direction of a relayed WebSocket ended: its source sent a close frame, the relay failed
+/// on either socket, or the service stopped it.
+/// </summary>
+internal enum WebSocketPumpOutcome
+{
+    Closed,
+    Faulted,
+    Cancelled
+}

@@ -21,3 +21,12 @@ internal sealed record ServiceLease(
     /// </summary>
     internal bool IsExpired(DateTimeOffset now) => now >= ExpiresAt;
 }
+
+internal enum LeaseMutationResult
+{
+    Applied,
+    LeaseNotFound,
+    LeaseExpired,
+    StaleEpoch,
+    OwnerConflict
+}

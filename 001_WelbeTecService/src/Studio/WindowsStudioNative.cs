@@ -10,7 +10,7 @@ internal sealed record WindowsStudioProcess(int Pid,string CreationId,int Sessio
 /// <summary>
 /// CheckedAtMs is Unix time in milliseconds, UTC.
 /// </summary>
-internal sealed record WindowsStudioSnapshot(string Status,bool Complete,long CheckedAtMs,string ReasonCode,WindowsStudioProcess[] Processes){
+internal sealed record WindowsStudioSnapshot(string Status,bool Complete,long CheckedAtMs,string? ReasonCode,WindowsStudioProcess[] Processes){
  /// <summary>
  /// Complete is false and no processes are listed, so callers cannot read an unknown result as
  /// "nothing running".
