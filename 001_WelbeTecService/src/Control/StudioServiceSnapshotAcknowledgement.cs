@@ -8,7 +8,8 @@ internal static class StudioServiceSnapshotAcknowledgement
     internal const byte Value = 0x06;
 
     /// <summary>
-    /// Requires exactly one acknowledgement byte before the first service response byte is sent.
+    /// Requires exactly one acknowledgement byte after the service response has been sent; the
+    /// client then expects the end of the stream.
     /// </summary>
     internal static async Task ReadAsync(Stream stream, Func<bool> hasTrailingBytes, CancellationToken token)
     {
