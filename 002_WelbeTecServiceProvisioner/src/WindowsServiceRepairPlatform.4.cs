@@ -422,12 +422,12 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             JsonElement rootElement = document.RootElement;
             // GetString throws if the property is not a JSON string. The catch below then turns
             // that into Unowned.
-            string ownerState = (rootElement.TryGetProperty("ownerState", out var ownerStateElement) ? (ownerStateElement.GetString() ?? "unknown") : "unknown");
+            string ownerState = (rootElement.TryGetProperty("routeState", out var ownerStateElement) ? (ownerStateElement.GetString() ?? "unknown") : "unknown");
             string reportedForwardingState = (rootElement.TryGetProperty("forwardingState", out var forwardingStateElement) ? (forwardingStateElement.GetString() ?? "degraded") : "degraded");
             string serviceVersion = (rootElement.TryGetProperty("serviceVersion", out var serviceVersionElement) ? NormalizeVersion(serviceVersionElement.GetString()) : null);
             int? protocolVersion = ((rootElement.TryGetProperty("protocolVersion", out var protocolVersionElement) && protocolVersionElement.TryGetInt32(out var protocolVersionValue)) ? new int?(protocolVersionValue) : ((int?)null));
-            bool serviceMatches = rootElement.TryGetProperty("service", out var serviceElement) && string.Equals(serviceElement.GetString(), ServiceName, StringComparison.Ordinal);
-            bool listenersMatch = rootElement.TryGetProperty("listeners", out var listenersElement) && listenersElement.ValueKind == JsonValueKind.Array && HasExactReportedListeners(from listener in listenersElement.EnumerateArray()
+            bool serviceMatches = rootElement.TryGetProperty("product", out var serviceElement) && string.Equals(serviceElement.GetString(), ServiceName, StringComparison.Ordinal);
+            bool listenersMatch = rootElement.TryGetProperty("reportedListeners", out var listenersElement) && listenersElement.ValueKind == JsonValueKind.Array && HasExactReportedListeners(from listener in listenersElement.EnumerateArray()
                                                                                                                                                                               select (listener.ValueKind != JsonValueKind.String) ? null : listener.GetString());
             // Unrecognised lease values become "unknown", and an endpoint with lease "unknown" is
             // never reported as owned.

@@ -192,7 +192,7 @@ internal sealed class ServiceHttpService(
         CancellationToken cancellationToken)
     {
         health.RecordForwardingFailure(failureCode);
-        logger.LogWarning("Service request failed with bounded evidence ({FailureType}).", failureType);
+        logger.LogWarning("Service request failed with {FailureCode} ({FailureType}).", failureCode, failureType);
         // A closed response stream means the client already finished; writing would throw from the
         // fire-and-forget task.
         if (!response.OutputStream.CanWrite)
