@@ -6,6 +6,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using WelbeTec.Service.Proxy;
 using WelbeTec.Service.Runtime;
+using WelbeTec.Service.Studio;
 
 namespace WelbeTec.Service.Tests;
 
@@ -26,7 +27,8 @@ public sealed class HttpFrontTests : IAsyncLifetime
         // Two loopback prefixes on one free port; only the literal one is an accepted host, so a
         // request named "localhost" reaches the service's own Host gate.
         var configuration = new ServiceListenerConfiguration([$"http://127.0.0.1:{_port}/", $"http://localhost:{_port}/"], ServiceListenerConfiguration.Production.ReportedListeners, [$"127.0.0.1:{_port}"]);
-        _service = new ServiceHttpService(_routes, _health, new ServiceHttpProxy(_health), configuration, NullLogger<ServiceHttpService>.Instance);
+        var demand = new StudioPresenceService(new StudioLaunchStateStore(Path.Combine(Path.GetTempPath(), "welbetec-absent", "studio-state-v1.json")), new RecordingTaskScheduler(), new FixedSessions(SignedRequests.UserSid, 1), new FixedDiscovery(), TimeProvider.System, NullLogger<StudioPresenceService>.Instance);
+        _service = new ServiceHttpService(_routes, _health, new ServiceHttpProxy(_health), configuration, NullLogger<ServiceHttpService>.Instance, demand);
         await _service.StartAsync(CancellationToken.None);
         for (int attempt = 0; attempt < 200 && !_health.BothListenersReady; attempt++) await Task.Delay(10);
     }
@@ -44,15 +46,16 @@ public sealed class HttpFrontTests : IAsyncLifetime
         return ((IPEndPoint)socket.LocalEndpoint).Port;
     }
 
-    private Task<HttpResponseMessage> GetAsync(string path, string host = "127.0.0.1", string? accept = null)
+    private Task<HttpResponseMessage> GetAsync(string path, string host = "127.0.0.1", string? accept = null, string? demand = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, $"http://{host}:{_port}{path}");
+        if (demand is not null) request.Headers.Add("X-WelbeTec-Waiting-Demand", demand);
         if (accept is not null) request.Headers.Accept.ParseAdd(accept);
         return _client.SendAsync(request);
     }
 
     [Fact]
-    public async Task UnknownHostIsRefused_HealthAnswersTheProvisionersContract_AndDocumentsWaitWithADemandToken()
+    public async Task UnknownHostIsRefused_HealthAnswersTheProvisionersContract_AndOverlayDocumentsWaitWithADemandToken()
     {
         var unknown = await GetAsync("/__welbetec_service/health/v1", host: "localhost");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
@@ -73,7 +76,13 @@ public sealed class HttpFrontTests : IAsyncLifetime
         var page = await waiting.Content.ReadAsStringAsync();
         Assert.Contains("/__welbetec_route/ready/v1", page);
         Assert.Contains("data:image/png;base64,", page);
-        Assert.DoesNotContain("__WAITING_DEMAND_TOKEN__", page);
+        string token = System.Text.RegularExpressions.Regex.Match(page, "\"([0-9a-f]{64})\"").Groups[1].Value;
+        Assert.NotEmpty(token);
+        var ready = await GetAsync("/__welbetec_route/ready/v1", demand: token);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, ready.StatusCode);
+        Assert.False(ready.Headers.Contains("X-WelbeTec-Waiting-Demand"));
+        var renew = await GetAsync("/__welbetec_route/ready/v1", demand: new string('0', 64));
+        Assert.Equal("renew-v1", Assert.Single(renew.Headers.GetValues("X-WelbeTec-Waiting-Demand")));
     }
 
     [Fact]
