@@ -108,3 +108,8 @@ internal static class InstalledServicePredecessorTrust
 	private static bool Thumbprint(string? value) =>
 		value is { Length: >= 40 and <= 64 } && value.All(IsHexDigit);
 }
+
+/// <summary>
+/// One service build that an earlier provisioner installed and that may be replaced in place.
+/// </summary>
+internal sealed record ApprovedServicePredecessor(string Version, string SourceCommit, string Architecture, long Bytes, string Sha256, string SignerThumbprint);

@@ -268,7 +268,7 @@ internal static partial class MachineProvisioning
         catch (ProvisioningException exception)
         {
             diagnostics.Capture(exception);
-            diagnostics.SetPhase("removal_recovery");
+            diagnostics.SetPhase("removal_recovery", 0);
             // Past the commit point the removal is completed and the mutation returned, even
             // though this step threw.
             if (state.Stage == FinalSharedRemovalStage.LogicalStateRemoved)
@@ -307,7 +307,7 @@ internal static partial class MachineProvisioning
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             diagnostics.Capture(exception);
-            diagnostics.SetPhase("removal_recovery");
+            diagnostics.SetPhase("removal_recovery", 0);
             if (state.Stage == FinalSharedRemovalStage.LogicalStateRemoved)
             {
                 await CompleteCommittedFinalRemovalAsync(ServiceFinalRemovalCheckpointPolicy.CreateCompletionReceipt(checkpoint, UtcNowMs()), checkpointStore, approvedThumbprints, image);
@@ -533,7 +533,7 @@ internal static partial class MachineProvisioning
             TimeSpan.FromSeconds(20),
             "service_remove_failed",
             CancellationToken.None,
-            onAccepted: state.MarkServiceDeleteAccepted);
+            deletionAccepted: state.MarkServiceDeleteAccepted);
         state.MarkServiceAbsent();
     }
     private static async Task RestoreSharedServiceAfterRemovalPreparationAsync()

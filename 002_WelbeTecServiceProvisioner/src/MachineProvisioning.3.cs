@@ -182,7 +182,7 @@ internal static partial class MachineProvisioning {
             await MachineProvisioning.EnsureServiceDeletedForFinalRemovalAsync(new());
         }
         public void ProveRegistrationAbsent() {
-            if (WindowsServiceStateProbe.Read(ServiceName, "service_remove_failed") != WindowsServiceRuntimeState.ServiceMissing)
+            if (WindowsServiceStateProbe.Read(ServiceName, "service_remove_failed") != WindowsServiceRuntimeState.Absent)
                 throw new ProvisioningException("service_remove_failed", true);
             // Checked in addition to the SCM probe: the registration key must also be gone.
             using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\WelbeTecService", false);
@@ -261,7 +261,7 @@ internal static partial class MachineProvisioning {
             // The current request's credential is skipped here and written fresh below.
             foreach (var migratedClient in this.backup.Registry.References.Where(reference =>
                 reference.CredentialId != this.request.CredentialId.ToString("D")))
-                this.WriteFreshReplacementCredential(this.migrationCredentials[migratedClient.CredentialId], migratedClient.UserSid,
+                WriteFreshReplacementCredential(this.migrationCredentials[migratedClient.CredentialId], migratedClient.UserSid,
                     Path.Combine(MachineProvisioning.CredentialDirectory, migratedClient.CredentialId + ".json"));
             if (this.migratedStudioState is not null)
                 ProvisioningAtomicFile.WriteAllBytes(MachineProvisioning.StudioStatePath, this.migratedStudioState,
@@ -280,7 +280,7 @@ internal static partial class MachineProvisioning {
             var credential = new ServiceCredential(["app", "provisioner"], this.request.Channel, credentialId,
                 this.request.InstallationId.ToString("D"), previousKeyVersion, "",
                 [this.caller.SignerThumbprint.ToLowerInvariant()], this.caller.UserSid);
-            this.WriteFreshReplacementCredential(credential, this.caller.UserSid,
+            WriteFreshReplacementCredential(credential, this.caller.UserSid,
                 Path.Combine(MachineProvisioning.CredentialDirectory, credentialId + ".json"));
             this.Action("configure_service");
             MachineProvisioning.ConfigureServiceRegistration();

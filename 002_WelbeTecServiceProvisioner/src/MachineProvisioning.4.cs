@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using WindowsServiceImagePlatform =
-    WelbeTec.Service.Provisioner.ProvisioningService.WindowsServiceImagePlatform;
 
 namespace WelbeTec.Service.Provisioner;
 
@@ -59,7 +57,7 @@ internal static partial class MachineProvisioning
                 JsonSerializer.Serialize(replacement, JsonOptions) +
                     Environment.NewLine,
                 new UTF8Encoding(false),
-                temporary => SecureFile(temporary, sid, inherit: false));
+                temporary => SecureFile(temporary, [sid], inheritable: false));
         }
 
         /// <summary>
@@ -69,16 +67,16 @@ internal static partial class MachineProvisioning
         private void RequireSelectedPayload()
         {
             SecurityVerifier.RequireTrusted(
-                ajo,
-                ajn.PublisherThumbprints);
-            RequirePayloadHash(ajo);
+                sourceServicePath,
+                manifest.PublisherThumbprints);
+            RequirePayloadHash(sourceServicePath);
         }
 
         private void RequireInstalledSelectedPayload()
         {
             SecurityVerifier.RequireTrusted(
                 ServicePath,
-                ajn.PublisherThumbprints);
+                manifest.PublisherThumbprints);
             RequirePayloadHash(ServicePath);
         }
 
@@ -92,9 +90,9 @@ internal static partial class MachineProvisioning
                 FileShare.Read);
             // The length check is cheap and rejects a wrong-sized file before hashing. The hex
             // comparison ignores case because Convert.ToHexString emits uppercase.
-            if (payload.Length != ajn.Service.Bytes ||
+            if (payload.Length != manifest.Service.Bytes ||
                 !Convert.ToHexString(SHA256.HashData(payload))
-                    .Equals(ajn.Service.Sha256, StringComparison.OrdinalIgnoreCase)) {
+                    .Equals(manifest.Service.Sha256, StringComparison.OrdinalIgnoreCase)) {
                 // The false argument is passed with the payload_hash_mismatch code on every hash
                 // or length failure.
                 throw new ProvisioningException(
@@ -113,7 +111,7 @@ internal static partial class MachineProvisioning
                     backup.InstallationId,
                     "D",
                     out _) ||
-                backup.UserSid != ajp.UserSid ||
+                backup.UserSid != caller.UserSid ||
                 backup.Tasks is null ||
                 backup.Tasks.Length > MaximumRetainedLogFiles ||
                 backup.Tasks.Any(task => task is null) ||
@@ -268,7 +266,7 @@ internal static partial class MachineProvisioning
                                 CancellationToken.None);
                         } else if (runningState != WindowsServiceRuntimeState.Running &&
                             !(operation == "remove" &&
-                              runningState == WindowsServiceRuntimeState.NotInstalled)) {
+                              runningState == WindowsServiceRuntimeState.Absent)) {
                             resumeBroker = false;
                         }
                     } else if (operation != "remove") {

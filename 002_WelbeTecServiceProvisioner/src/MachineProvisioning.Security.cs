@@ -8,7 +8,7 @@ namespace WelbeTec.Service.Provisioner;
 
 internal static partial class MachineProvisioning
 {
-    internal readonly partial record struct RetainedStorageReconciliationPlan;
+    internal readonly partial record struct RetainedStorageReconciliationPlan(bool SecureServiceDirectory, bool ReconcileServiceFiles, bool PreserveAtomicTemporaries, bool RemoveServiceTemporaries);
     /// <summary>
     /// Windows implementation of the service lifecycle steps, keeping the backup beside ServicePath
     /// with a .rollback suffix.

@@ -8,7 +8,6 @@ using System.Security.AccessControl;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using WelbeTec.Shared;
 
 namespace WelbeTec.Service.Provisioner;
 

@@ -173,7 +173,7 @@ internal static partial class MachineProvisioning
                 throw new ProvisioningException(
                     "service_install_failed",
                     true,
-                    failureTarget: "operation_lock"
+                    failureStage: "operation_lock"
                 );
             }
         }

@@ -119,7 +119,7 @@ internal class Program
                 request!,
                 exception.Code,
                 exception.Retryable,
-                progress: repairFailureProgress,
+                repairProgress: repairFailureProgress,
                 failureStage: exception.FailureStage);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -200,14 +200,14 @@ internal class Program
         if (machineRequest.Command == "remove")
         {
             var mutation = await MachineProvisioning.RemoveAsync(machineRequest, caller, verified.Manifest.PublisherThumbprints);
-            return ProvisioningResult.Success(machineRequest, false, caller, mutation: mutation, recovered: recovered);
+            return ProvisioningResult.Success(machineRequest, false, caller, referenceMutation: mutation, lifecycleOutcome: recovered);
         }
         var applied = await MachineProvisioning.ApplyAsync(
             machineRequest,
             verified.Manifest,
             verified.ServicePath,
             caller);
-        return ProvisioningResult.Success(machineRequest, true, caller, verified.Manifest.Version, mutation: applied, recovered: recovered);
+        return ProvisioningResult.Success(machineRequest, true, caller, verified.Manifest.Version, referenceMutation: applied, lifecycleOutcome: recovered);
     }
 
     internal static async Task<ProvisioningResult> LaunchElevatedChildAsync(ProvisioningRequest original, CallerIdentity caller)

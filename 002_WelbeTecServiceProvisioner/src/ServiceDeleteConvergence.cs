@@ -43,7 +43,7 @@ internal static class ServiceDeleteConvergence
             ErrorServiceMarkedForDelete))
         {
             throw new ProvisioningException(failureCode, retryable: true,
-                failure: ServiceLifecycleDiagnostics.FromScmExit(deleteResult));
+                failureDetail: ServiceLifecycleDiagnostics.FromScmExit(deleteResult));
         }
 
         // Called only after deletion has been accepted and before waiting, so callers can record
@@ -57,7 +57,7 @@ internal static class ServiceDeleteConvergence
             cancellationToken.ThrowIfCancellationRequested();
             // A service marked for delete can stay listed while handles are open; only Missing
             // ends the wait.
-            if (readState() == WindowsServiceRuntimeState.Missing)
+            if (readState() == WindowsServiceRuntimeState.Absent)
             {
                 return;
             }
@@ -70,7 +70,7 @@ internal static class ServiceDeleteConvergence
                 cancellationToken).ConfigureAwait(false);
         }
         throw new ProvisioningException(failureCode, retryable: true,
-            failure: new ServiceLifecycleFailureDetail(
+            failureDetail: new ServiceLifecycleFailureDetail(
                 "timeout",
                 "managed"));
     }

@@ -142,6 +142,12 @@ internal sealed partial class ServiceImageQuiescence
                 throw new ProvisioningException("journal_invalid");
     }
 }
+internal interface IServiceImageCheckpointStore
+{
+    ServiceImageCheckpoint? Load();
+    void Save(ServiceImageCheckpoint value);
+    void Clear();
+}
 internal sealed partial class FileServiceImageCheckpointStore(
     string path,Action<string> secureFile):IServiceImageCheckpointStore
 {
@@ -162,6 +168,23 @@ internal sealed partial class FileServiceImageCheckpointStore(
             throw new ProvisioningException("journal_invalid");
         ProvisioningAtomicFile.WriteAllText(path,data,
             new System.Text.UTF8Encoding(false),secureFile);
+    }
+    /// <summary>
+    /// No file means no interrupted quiescence; a link, a directory, more than 64 KiB or a journal
+    /// that Validate refuses is journal_invalid.
+    /// </summary>
+    public ServiceImageCheckpoint? Load()
+    {
+        if(!File.Exists(path))return null;
+        if((File.GetAttributes(path)&(FileAttributes.ReparsePoint|FileAttributes.Directory))!=0||
+            new FileInfo(path).Length>65_536)
+            throw new ProvisioningException("journal_invalid");
+        ServiceImageCheckpoint? value;
+        try{value=System.Text.Json.JsonSerializer.Deserialize<ServiceImageCheckpoint>(File.ReadAllBytes(path),Json);}
+        catch(System.Text.Json.JsonException){throw new ProvisioningException("journal_invalid");}
+        if(value is null)throw new ProvisioningException("journal_invalid");
+        ServiceImageQuiescence.Validate(value);
+        return value;
     }
     public void Clear()
     {

@@ -207,6 +207,11 @@ internal sealed class ServiceLifecycleDiagnosticContext
     /// </summary>
     private void Persist() { try { store?.Save(Report); } catch (Exception exception) when (exception is not OutOfMemoryException) { } }
 }
+internal interface IServiceLifecycleDiagnosticStore
+{
+    ServiceLifecycleDiagnosticReport? Load(Guid operationId);
+    void Save(ServiceLifecycleDiagnosticReport report);
+}
 internal sealed partial class FileServiceLifecycleDiagnosticStore : IServiceLifecycleDiagnosticStore
 {
     internal const string FileName = "lifecycle-diagnostics-v1.json"; private readonly string path; private readonly Action<string> secureFile;
@@ -254,6 +259,22 @@ internal sealed partial class FileServiceLifecycleDiagnosticStore : IServiceLife
         if (Encoding.UTF8.GetByteCount(json) > MaximumFileBytes)
             throw new ArgumentException("Lifecycle diagnostic size bound exceeded.");
         ProvisioningAtomicFile.WriteAllText(path, json, new UTF8Encoding(false), secureFile);
+    }
+    /// <summary>
+    /// Null when there is no ledger or it cannot be read: a link, more than MaximumFileBytes, an
+    /// unknown schema, too many reports or a report that fails validation.
+    /// </summary>
+    private Ledger? ReadLedger()
+    {
+        try
+        {
+            if (!File.Exists(path) || (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0 || new FileInfo(path).Length > MaximumFileBytes) return null;
+            var ledger = JsonSerializer.Deserialize<Ledger>(File.ReadAllBytes(path), JsonOptions);
+            if (ledger is null || ledger.SchemaVersion != 1 || ledger.Reports is null || ledger.Reports.Length > MaximumReports) return null;
+            foreach (var report in ledger.Reports) ServiceLifecycleDiagnostics.Validate(report);
+            return ledger;
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { return null; }
     }
     private sealed record Ledger(int SchemaVersion, ServiceLifecycleDiagnosticReport[] Reports);
 }

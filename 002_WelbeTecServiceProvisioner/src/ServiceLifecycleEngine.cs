@@ -19,10 +19,30 @@ internal interface IServiceLifecyclePlatform {
     bool RollbackAvailable { get; }
     Task PrepareForwardRecoveryAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
+internal interface IServiceLifecycleJournalStore {
+    ServiceLifecycleJournal? Load();
+    void Save(ServiceLifecycleJournal journal);
+    void Clear();
+}
 internal sealed class FileServiceLifecycleJournalStore(string path, Action<string> secureFile)
     : IServiceLifecycleJournalStore {
     internal static FileServiceLifecycleJournalStore Production(string root, Action<string> secureFile)
         => new(Path.Combine(root, "lifecycle-v1.json"), secureFile);
+    /// <summary>
+    /// No file means no interrupted operation; a link, an oversized file or a journal that its
+    /// own Save would refuse fails the load.
+    /// </summary>
+    public ServiceLifecycleJournal? Load() {
+        try {
+            if (!File.Exists(path)) return null;
+            var info = new FileInfo(path);
+            if ((info.Attributes & FileAttributes.ReparsePoint) != 0 || info.Length > 65536) throw new ProvisioningException("lifecycle_journal_invalid", false);
+            var journal = JsonSerializer.Deserialize<ServiceLifecycleJournal>(File.ReadAllBytes(path), JsonOptions) ?? throw new ProvisioningException("lifecycle_journal_invalid", false);
+            ServiceLifecycleEngine.ValidateJournal(journal);
+            return journal;
+        } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException
+                or ArgumentException) { throw new ProvisioningException("lifecycle_journal_invalid", false); }
+    }
     public void Save(ServiceLifecycleJournal journal) {
         // Validating before writing means the store never saves a journal that its own load would
         // reject.

@@ -160,6 +160,20 @@ internal sealed partial class ServiceLifecycleRetirement
         return bytes;
     }
 
+    /// <summary>
+    /// The whole content of an ordinary file of at most MaximumJournalBytes; anything else is
+    /// lifecycle_journal_invalid.
+    /// </summary>
+    private byte[] ReadOrdinary(string path) {
+        ValidateOrdinaryAttributes(File.GetAttributes(path));
+        _requireOrdinaryFile(path);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length > MaximumJournalBytes) throw Invalid();
+        var bytes = new byte[stream.Length];
+        stream.ReadExactly(bytes);
+        return bytes;
+    }
+
     private static bool Exists(string path) {
         // Reading attributes instead of calling File.Exists lets access errors propagate rather
         // than count as absent.

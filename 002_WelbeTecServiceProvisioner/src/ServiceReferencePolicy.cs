@@ -88,3 +88,9 @@ internal sealed record ServiceRemovalCredentialOwner(string CredentialId, string
 }
 
 internal sealed record ServiceFinalRemovalCheckpoint(int SchemaVersion, Guid OperationId, string Phase, string InstallationId, string CredentialId, string UserSid, string Channel, string CredentialSha256, string HostsSha256, long ExpectedRegistryGeneration, long UpdatedAtMs, [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] ServiceRemovalCredentialOwner[]? CredentialOwners = null);
+
+/// <summary>
+/// Written once the final removal has deleted everything, so a retried removal of the same
+/// installation recognizes that it is already complete.
+/// </summary>
+internal sealed record ServiceFinalRemovalCompletionReceipt(int SchemaVersion, Guid OperationId, string InstallationId, string CredentialId, string UserSid, string Channel, long ExpectedRegistryGeneration, long CompletedAtMs, [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] ServiceRemovalCredentialOwner[]? CredentialOwners = null);

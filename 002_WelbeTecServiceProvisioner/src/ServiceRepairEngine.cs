@@ -53,6 +53,24 @@ internal sealed class ServiceRepairOperationException(string code, ServiceDiagno
     internal ServiceDiagnosticReport Report { get; } = report;
 }
 
+/// <summary>
+/// The machine that diagnose and repair act on: capture its state, stop an approved port owner,
+/// and apply the machine repair.
+/// </summary>
+internal interface IServiceRepairPlatform
+{
+    Task<ServiceRepairProbeSnapshot> CaptureAsync();
+    Task StopOwnerAsync(ServicePortOwnerEvidence owner);
+    Task<ServiceReferenceMutation> ApplyMachineRepairAsync();
+}
+
+internal interface IServiceRepairJournalStore
+{
+    ServiceRepairJournalSnapshot? Load();
+    void Save(ServiceRepairJournalSnapshot snapshot);
+    void Clear();
+}
+
 internal sealed class FileServiceRepairJournalStore(string path, Action<string>? secureFile = null) : IServiceRepairJournalStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow };

@@ -32,7 +32,7 @@ internal static class ServiceStartConvergence
         if (startResult is not (0 or ErrorServiceAlreadyRunning))
         {
             throw new ProvisioningException(failureCode, retryable: true,
-                failure: ServiceLifecycleDiagnostics.FromScmExit(startResult));
+                failureDetail: ServiceLifecycleDiagnostics.FromScmExit(startResult));
         }
 
         var stopwatch = elapsed is null ? Stopwatch.StartNew() : null;
@@ -50,7 +50,7 @@ internal static class ServiceStartConvergence
                 .ConfigureAwait(false);
         }
         throw new ProvisioningException(failureCode, retryable: true,
-            failure: new ServiceLifecycleFailureDetail("timeout",
+            failureDetail: new ServiceLifecycleFailureDetail("timeout",
                 "managed"));
     }
 }

@@ -47,7 +47,7 @@ internal static class ServiceStopConvergence
         if (stopResult != 0)
         {
             throw new ProvisioningException(failureCode, retryable: true,
-                failure: ServiceLifecycleDiagnostics.FromScmExit(stopResult));
+                failureDetail: ServiceLifecycleDiagnostics.FromScmExit(stopResult));
         }
 
         // Injected clock and delay let tests drive time. Without them a real stopwatch starts only
@@ -60,7 +60,7 @@ internal static class ServiceStopConvergence
             cancellationToken.ThrowIfCancellationRequested();
             var state = readState();
             if (state is WindowsServiceRuntimeState.Stopped or
-                WindowsServiceRuntimeState.Missing)
+                WindowsServiceRuntimeState.Absent)
             {
                 return;
             }
@@ -75,7 +75,7 @@ internal static class ServiceStopConvergence
                 cancellationToken).ConfigureAwait(false);
         }
         throw new ProvisioningException(failureCode, retryable: true,
-            failure: new ServiceLifecycleFailureDetail(
+            failureDetail: new ServiceLifecycleFailureDetail(
                 "timeout",
                 "managed"));
     }

@@ -413,3 +413,30 @@ internal static class ServiceUpgradeFallback
     private static bool IsCanonicalGuid(string? value) =>
         Guid.TryParseExact(value, "D", out var guid) && guid != Guid.Empty && value == guid.ToString("D");
 }
+
+/// <summary>
+/// The upgrade fallback's journal: the authenticated intent of one replacement and the phase it
+/// reached, so an interrupted fallback replays the same operation.
+/// </summary>
+internal sealed record ServiceUpgradeFallbackCheckpoint(
+    int SchemaVersion,
+    Guid OperationId,
+    string TargetVersion,
+    string TargetSha256,
+    long RegistryGeneration,
+    string RegistrySha256,
+    string InstallationId,
+    string CredentialId,
+    string UserSid,
+    string Channel,
+    string Architecture,
+    string Phase);
+
+internal interface IServiceUpgradeFallbackCheckpointStore
+{
+    ServiceUpgradeFallbackCheckpoint? Load();
+
+    void Save(ServiceUpgradeFallbackCheckpoint checkpoint);
+
+    void Clear();
+}

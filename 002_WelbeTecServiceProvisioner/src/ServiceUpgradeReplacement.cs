@@ -5,6 +5,25 @@ namespace WelbeTec.Service.Provisioner;
 // Upgrade replacement is intentionally a strict state machine. Older-client admission,
 // old-service quiescence, exact registration cleanup, and old-payload archival happen
 // before a single byte of the verified new payload is installed.
+/// <summary>
+/// The steps of an owned replacement, in the order ExecuteAsync runs them.
+/// </summary>
+internal interface IServiceUpgradeReplacementPlatform
+{
+    void AdmitNewTarget();
+    void PrepareBackup();
+    Task QuiesceAsync();
+    Task DeleteRegistrationAsync();
+    void ProveRegistrationAbsent();
+    void ArchiveOwnedInstallation();
+    void DeleteOwnedTasksAndRoutes();
+    void InstallNewTarget();
+    Task VerifyNewTargetAsync();
+    void RestoreOwnedTasks();
+    ServiceReferenceMutation Commit();
+    void RecordFailure(Exception failure);
+}
+
 internal static class ServiceUpgradeReplacement
 {
     internal static async Task WaitForPendingDeletionAsync(
@@ -33,7 +52,7 @@ internal static class ServiceUpgradeReplacement
             if (remaining <= TimeSpan.Zero)
             {
                 throw new ProvisioningException("service_remove_failed", true,
-                    detail: new ServiceLifecycleFailureDetail("timeout", "managed"));
+                    failureDetail: new ServiceLifecycleFailureDetail("timeout", "managed"));
             }
             await delay(remaining < TimeSpan.FromMilliseconds(250) ? remaining :
                 TimeSpan.FromMilliseconds(250), token);

@@ -13,6 +13,26 @@ namespace WelbeTec.Service.Provisioner;
 internal sealed record StudioSnapshotServerIdentity(int ProcessId, string CreationId);
 internal sealed record StudioSnapshotCredential(int KeyVersion, byte[] Secret);
 
+/// <summary>
+/// What the studio-service-snapshot client needs of the machine: its own identity, its credential
+/// and a connection to the service's control pipe.
+/// </summary>
+internal interface IStudioSnapshotPlatform
+{
+    CallerIdentity GetOwnIdentity(ProvisioningRequest request, VerifiedBundle bundle);
+    StudioSnapshotCredential ReadCredential(ProvisioningRequest request, CallerIdentity own);
+    Task<IStudioSnapshotTransport> ConnectAsync(CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// One connection to the service; the server's identity is checked before and after the exchange.
+/// </summary>
+internal interface IStudioSnapshotTransport : IAsyncDisposable
+{
+    Stream Stream { get; }
+    StudioSnapshotServerIdentity VerifyServerIdentity(VerifiedBundle bundle);
+}
+
 internal static class StudioServiceSnapshotClient
 {
     internal const string Operation = "studio_service_snapshot";

@@ -5,10 +5,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WelbeTec.BrowserLaunchProtocol;
-using WelbeTec.BrowserLaunchService;
-using WelbeTec.EnvironmentProtocol;
-using WelbeTec.Ownership;
 #pragma warning disable CA1416
 
 namespace WelbeTec.Service.Provisioner;

@@ -208,5 +208,6 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         Restore = 2,
         Resume = 3,
         Delete = 4,
+        Disable = 5,
     }
 }

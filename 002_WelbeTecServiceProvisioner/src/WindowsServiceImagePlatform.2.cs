@@ -295,7 +295,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         if (retirementTasks is not null)
         {
             if (!retirementTasks.TryGetValue(name, out var task)) throw Failure();
-            return task.identity.UserSid;
+            return task.Identity.UserSid;
         }
         return Reference(name).UserSid;
     }
@@ -309,9 +309,9 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         }
         if (!retirementTasks.TryGetValue(state.Name, out var expected) ||
             ServiceOwnedInstallationRetirement.AdmitTask(
-                state, imagePath, backend.ResolveSid) != expected.identity ||
+                state, imagePath, backend.ResolveSid) != expected.Identity ||
             Fingerprint(state.Xml, state.Security) !=
-                Fingerprint(expected.task.Xml, expected.task.Security))
+                Fingerprint(expected.State.Xml, expected.State.Security))
             throw Failure();
     }
 
@@ -320,7 +320,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         if (retirementTasks is not null)
         {
             return ReadRetirementTasks()
-                .Where(task => retirementTasks[task.Name].identity.Broker).ToArray();
+                .Where(task => retirementTasks[task.Name].Identity.Broker).ToArray();
         }
         if (registry.References.Length > MaximumItems) throw Failure();
         var result = new List<TaskState>();
@@ -388,7 +388,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             if (owner.Session <= 0 || (retirementTasks is null
                     ? !registry.References.Any(r => r.UserSid == owner.UserSid)
                     : !retirementTasks.Values.Any(
-                        task => task.identity.UserSid == owner.UserSid))) throw Failure();
+                        task => task.Identity.UserSid == owner.UserSid))) throw Failure();
             if (kind == "activation") continue;
             if (kind != "broker") throw Failure();
             var matches = tasks.Where(t => t.Security.Owner == owner.UserSid && t.Instances.Any(i => MatchesInstance(owner, i))).ToArray();

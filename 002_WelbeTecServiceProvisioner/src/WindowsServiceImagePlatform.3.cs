@@ -59,7 +59,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         // without reading the XML.
         return Path.IsPathFullyQualified(appPath)
                && Path.GetFileName(appPath).Equals("WelbeTec.exe", StringComparison.OrdinalIgnoreCase)
-               && ValidateLaunchXml(xml, new(LaunchTaskName(reference), reference.UserSid, reference.InstallationId,
+               && ValidateLaunchXml(xml, new ServiceOwnedInstallationRetirement.TaskIdentity(LaunchTaskName(reference), reference.UserSid, reference.InstallationId,
                    reference.Channel, false, appPath), image, appPath, enabled, resolveSid);
     }
     internal static bool ValidateLaunchXml(string xml, ServiceOwnedInstallationRetirement.TaskIdentity reference,
@@ -110,7 +110,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
     internal static bool ValidateXml(string xml, ServiceClientReference reference, string image, bool enabled,
         Func<string, string?>? resolveSid = null)
     {
-        return ValidateXml(xml, new(TaskName(reference), reference.UserSid, reference.InstallationId, reference.Channel,
+        return ValidateXml(xml, new ServiceOwnedInstallationRetirement.TaskIdentity(TaskName(reference), reference.UserSid, reference.InstallationId, reference.Channel,
             true, null), image, enabled, resolveSid);
     }
     internal static bool ValidateXml(string xml, ServiceOwnedInstallationRetirement.TaskIdentity reference,

@@ -26,5 +26,4 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
     internal sealed record Instance(Guid Id, int EnginePid, ulong EngineCreation, string UserSid, int Session);
     internal sealed record TaskState(string Name, string Xml, Acl Security, bool Enabled, Instance[] Instances, string Sddl = null);
     internal sealed record TaskDefinition(string Name, string Xml, string Sddl, bool WasEnabled, string AppPath);
-    internal sealed partial record Owner(int Pid, ulong Creation, string ImagePath, string UserSid, int Session, string[] Arguments, int ParentPid, ulong WmiCreation, IDisposable Lease, Func<bool> HasExited, bool CanTerminate = false);
 }

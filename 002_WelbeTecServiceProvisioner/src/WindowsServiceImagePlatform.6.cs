@@ -1,4 +1,3 @@
-using WelbeTec.Contracts;
 
 namespace WelbeTec.Service.Provisioner;
 

@@ -142,7 +142,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             RequireSameDefinition(original, task, imageAuthority);
             // The mutation is keyed by the fingerprint just read, so a change between the read and
             // the fence is not applied silently.
-            backend.MutateTask(original.Name, Fingerprint(task.Xml, task.Security), TaskMutation.Fence, false);
+            backend.MutateTask(original.Name, Fingerprint(task.Xml, task.Security), TaskMutation.Fence, false, 0);
             // The task is re-read after fencing: it must still match the original definition and
             // must now be disabled. A missing task fails.
             var fenced = ReadTask(original.Name) ?? throw Failure();
@@ -343,7 +343,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         // Only a disabled task with no running instances is deleted.
         if (state.Enabled || state.Instances.Length != 0) throw Failure();
         Observe("image_task_delete");
-        backend.MutateTask(task.Name, task.DefinitionHash, TaskMutation.Delete, false);
+        backend.MutateTask(task.Name, task.DefinitionHash, TaskMutation.Delete, false, 0);
         if (ReadTask(task.Name) is not null) throw Failure();
     });
     private void Apply(ServiceImageBrokerTask task, TaskMutation mutation, bool enabled, int session = 0) => Guard(() =>

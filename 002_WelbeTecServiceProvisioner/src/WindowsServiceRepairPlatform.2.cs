@@ -57,7 +57,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         }
 
         // Output is evaluated only after a successful run with exit code 0.
-        if (result.Status != BoundedCommandStatus.Success || result.ExitCode != 0)
+        if (result.Status != BoundedCommandStatus.Completed || result.ExitCode != 0)
         {
             return new HttpSysRequestQueueAttributionResult(
                 HttpSysRequestQueueAttributionStatus.CommandFailed,

@@ -410,7 +410,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             }
             // A null body means the read hit the 16384-byte bound. That covers responses without a
             // Content-Length that turn out too large.
-            byte[] body = await ReadBoundedAsync(response.Content, 16384);
+            byte[] body = await ReadBoundedContentAsync(response.Content, 16384);
             if (body == null)
             {
                 return ServiceEndpointHealthEvidence.Unowned;
@@ -466,10 +466,10 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         // The result is cached after the first call, including a null result. The signature is
         // never re-inspected during this instance's lifetime.
         trustedPublisherSubjectResolved = true;
-        SignatureEvidence signatureEvidence = InspectSignature(aec.ServicePath);
+        SignatureEvidence signatureEvidence = InspectSignature(bundle.ServicePath);
         // The subject is trusted only when the installed service binary is validly signed by a
         // certificate whose thumbprint is pinned in the manifest.
-        if (!signatureEvidence.Valid || signatureEvidence.Thumbprint == null || string.IsNullOrWhiteSpace(signatureEvidence.Publisher) || !(aec.Manifest.PublisherThumbprints.Contains(signatureEvidence.Thumbprint, StringComparer.OrdinalIgnoreCase)))
+        if (!signatureEvidence.Valid || signatureEvidence.Thumbprint == null || string.IsNullOrWhiteSpace(signatureEvidence.Publisher) || !(bundle.Manifest.PublisherThumbprints.Contains(signatureEvidence.Thumbprint, StringComparer.OrdinalIgnoreCase)))
         {
             trustedPublisherSubject = null;
             return null;
@@ -481,7 +481,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
 
     private bool IsWelbeTecPublisher(SignatureEvidence signature)
     {
-        return IsTrustedPublisherSignature(signature, aec.Manifest.PublisherThumbprints, TrustedPublisherSubject());
+        return IsTrustedPublisherSignature(signature, bundle.Manifest.PublisherThumbprints, TrustedPublisherSubject());
     }
 
     internal static bool IsTrustedPublisherSignature(SignatureEvidence signature, IReadOnlyList<string> pinnedThumbprints, string trustedPublisherSubject)

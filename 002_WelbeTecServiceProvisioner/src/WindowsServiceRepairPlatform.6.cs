@@ -3,7 +3,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Win32;
-using WelbeTec.Service.Contracts;
 
 namespace WelbeTec.Service.Provisioner;
 

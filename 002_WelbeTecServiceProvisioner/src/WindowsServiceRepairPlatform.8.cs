@@ -44,7 +44,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         var hosts = InspectHosts();
         var health = await InspectHealthAsync();
         var state = InspectUrlReservations();
-        var namespaceConverged = state.Converged;
+        var namespaceConverged = state.Http && state.Https;
         var ownerIdentityHealthy = service.Running && serviceOwner?.CanonicalWelbeTecIdentity == true;
         // This holds when the service is installed correctly with a verified, owned helper but is
         // stopped and has no process. It gates the reservation-only path, where HTTP.sys holds the
@@ -132,7 +132,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             helper.SignatureVerified,
             helper.FileOwned,
             protocolVersion == 1,
-            helper.Version is null || CompareVersion(helper.Version, replace.Manifest.Version) >= 0,
+            helper.Version is null || CompareVersion(helper.Version, bundle.Manifest.Version) >= 0,
             hosts.Ipv4,
             hosts.Ipv6,
             ipv4Ready,
@@ -150,8 +150,8 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
                 ? attribution.DiagnosticCode
                 : reservationOnlyReady && !wildcardListenerData ? reservationOnlyAttribution.DiagnosticCode : null,
             attributedWildcardReady ? attribution.ActivePort80RoutingEvidence : reservationOnlyAttribution.ActivePort80RoutingEvidence,
-            OrphanedRegistrant: registrant.Kind == Port80RegistrantKind.Orphaned && namespaceConverged,
-            OwnerlessWithoutSupportedService: health.Owned && IsPendingForwardingState(health.ForwardingState));
+            OrphanedPort80Registration: registrant.Kind == Port80RegistrantKind.Orphaned && namespaceConverged,
+            WebSocketVerificationPending: health.Owned && IsPendingForwardingState(health.ForwardingState));
     }
 
     private static async Task<byte[]?> ReadBoundedContentAsync(HttpContent content, int maximumBytes)
