@@ -286,16 +286,7 @@ internal static partial class MachineProvisioning {
             MachineProvisioning.ConfigureServiceRegistration();
             MachineProvisioning.EnsureUrlReservations();
             this.Action("write_hosts");
-            // Any existing owned block is stripped first, so repeated runs do not stack blocks.
-            var hosts = MachineProvisioning.RemoveOwnedHostsBlockBytes(MachineProvisioning.ReadBoundedFile(MachineProvisioning.HostsPath, 1048576));
-            // Adds a newline only when the file is non-empty and does not end in one. For "a" that
-            // gives "a\r\n" before the marker; an empty file gets no prefix.
-            var prefix = hosts.Length != 0 && hosts[^1] != (byte)'\n' ? Environment.NewLine : string.Empty;
-            var block = Encoding.UTF8.GetBytes($"{prefix}{MarkerStart}{Environment.NewLine}127.0.0.1 local-service.example{Environment.NewLine}::1 local-service.example{Environment.NewLine}{MarkerEnd}{Environment.NewLine}");
-            var newHosts = new byte[hosts.Length + block.Length];
-            hosts.CopyTo(newHosts, 0);
-            block.CopyTo(newHosts, hosts.Length);
-            FileServiceFinalRemovalCheckpointStore.WriteExistingFileDurably(MachineProvisioning.HostsPath, newHosts);
+            MachineProvisioning.WriteOwnedHostsBlock(MachineProvisioning.ReadBoundedFile(MachineProvisioning.HostsPath, 1048576));
         }
 
         public async Task VerifyNewTargetAsync() {

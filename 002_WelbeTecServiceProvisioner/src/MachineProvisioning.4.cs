@@ -42,7 +42,7 @@ internal static partial class MachineProvisioning
             return path ?? throw InvalidReplacement();
         }
 
-        private static void WriteFreshReplacementCredential(
+        internal static void WriteFreshReplacementCredential(
             ServiceCredential original,
             string sid,
             string destination)

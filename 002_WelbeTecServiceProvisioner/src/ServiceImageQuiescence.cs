@@ -69,6 +69,28 @@ internal sealed partial class ServiceImageQuiescence
         checkpoint=checkpoint with{Phase="quiesced"};
         Observe("image_checkpoint_write");store.Save(checkpoint);
     }
+    /// <summary>
+    /// Frees the service image: the owners holding it are captured, the checkpointed broker tasks
+    /// stopped and the service stopped, then every owner must exit. When they do not, the first
+    /// graceful failure is kept and reported, and the owners are forced to exit once per
+    /// quiescence (an owned retirement first fences the service's start).
+    /// </summary>
+    internal async Task ReleaseImageAsync(CancellationToken token=default)
+    {
+        if(checkpoint is null)throw new ProvisioningException("replacement_failed");
+        Observe("image_capture_owners");platform.CaptureOwners(checkpoint.Tasks);
+        foreach(var task in checkpoint.Tasks){Observe("image_task_stop");platform.Stop(task);}
+        Observe("image_service_stop");await platform.StopServiceAsync(token);
+        try{Observe("image_wait_exit");await platform.WaitForExitAsync(token);}
+        catch(Exception exception) when(exception is not OutOfMemoryException and not OperationCanceledException)
+        {
+            FirstGracefulFailure??=exception;onGracefulFailure?.Invoke(exception);
+            if(forceAttempted)throw;
+            forceAttempted=true;
+            if(ownedRetirement){Observe("image_service_fence");platform.FenceOwnedService();}
+            Observe("image_force_exit");await platform.ForceExitAsync(checkpoint.Tasks,token);
+        }
+    }
     internal void CompleteRemoval()
     {
         if(checkpoint is null)return;

@@ -120,6 +120,16 @@ internal static partial class ServiceOwnedInstallationRetirement
         return new(ServiceClientReferenceRegistry.Empty(nowMs) with { References = [.. selected] }, credentials);
     }
 
+    /// <summary>
+    /// Reads data that a replacement may carry over; when it cannot be read or does not validate,
+    /// the replacement goes on without it (an empty registry).
+    /// </summary>
+    internal static ServiceClientReferenceRegistry OptionalMigration(Func<ServiceClientReferenceRegistry> read, long nowMs)
+    {
+        try { return read(); }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { return ServiceClientReferenceRegistry.Empty(nowMs); }
+    }
+
     internal sealed record OpaqueEntry(string Path, bool Directory, long Bytes);
     internal static ServiceCredential Rekey(ServiceCredential original)
     {

@@ -440,3 +440,56 @@ internal interface IServiceUpgradeFallbackCheckpointStore
 
     void Clear();
 }
+
+/// <summary>
+/// The fallback journal as service-upgrade-fallback-v1.json under the service root, checked for
+/// its access rules before it is read.
+/// </summary>
+internal sealed class FileServiceUpgradeFallbackCheckpointStore(string path, Action<string> secureFile, Action<string> verifyFile, Action<string> deleteFile)
+    : IServiceUpgradeFallbackCheckpointStore
+{
+    internal const string FileName = "service-upgrade-fallback-v1.json";
+    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
+    {
+        PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase,
+        UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow,
+    };
+
+    internal static FileServiceUpgradeFallbackCheckpointStore Production(string root, Action<string> secureFile, Action<string> verifyFile, Action<string> deleteFile) =>
+        new(Path.Combine(root, FileName), secureFile, verifyFile, deleteFile);
+
+    public ServiceUpgradeFallbackCheckpoint? Load()
+    {
+        try
+        {
+            if (!File.Exists(path)) return null;
+            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0 || new FileInfo(path).Length > 64 * 1024) throw new ProvisioningException("lifecycle_journal_invalid");
+            verifyFile(path);
+            var checkpoint = System.Text.Json.JsonSerializer.Deserialize<ServiceUpgradeFallbackCheckpoint>(File.ReadAllBytes(path), JsonOptions)
+                ?? throw new ProvisioningException("lifecycle_journal_invalid");
+            ServiceUpgradeFallback.ValidateCheckpoint(checkpoint);
+            return checkpoint;
+        }
+        catch (ProvisioningException exception) when (exception.Code == "lifecycle_journal_invalid") { throw; }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { throw new ProvisioningException("lifecycle_journal_invalid"); }
+    }
+
+    public void Save(ServiceUpgradeFallbackCheckpoint checkpoint)
+    {
+        ServiceUpgradeFallback.ValidateCheckpoint(checkpoint);
+        try
+        {
+            ProvisioningAtomicFile.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(checkpoint, JsonOptions) + Environment.NewLine, new System.Text.UTF8Encoding(false), secureFile);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            throw new ProvisioningException("lifecycle_journal_write_failed", true);
+        }
+    }
+
+    public void Clear()
+    {
+        try { deleteFile(path); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { throw new ProvisioningException("lifecycle_journal_write_failed", true); }
+    }
+}

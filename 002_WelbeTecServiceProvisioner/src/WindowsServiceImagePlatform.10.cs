@@ -183,6 +183,8 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
     {
         TrustedExecution = 0,
         OwnedRetirement = 1,
+        // Storage of a release that is verified against the readers it names, as trusted storage.
+        TrustedStageSid = 2,
     }
 
     internal enum ImageWmiEnumerationStep

@@ -171,8 +171,10 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
     });
     internal void RestoreDefinitions(TaskDefinition[] definitions, Func<TaskDefinition, bool>? selectEnabled = null) => Guard(() =>
     {
-        // Restoring is allowed only in owned retirement and only against a trusted image.
-        if (imageAuthority != ImageAuthority.OwnedRetirement) throw Failure();
+        // Restoring recreates the tasks for the verified new installation, so it runs only with
+        // trusted-execution authority (the backend's RestoreDefinition requires the same) and only
+        // against a trusted image.
+        if (imageAuthority != ImageAuthority.TrustedExecution) throw Failure();
         RequireTrustedImage();
         foreach (var original in definitions)
         {

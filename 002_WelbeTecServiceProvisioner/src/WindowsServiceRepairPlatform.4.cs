@@ -357,7 +357,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         return false;
     }
 
-    private static async Task<HealthEvidence> InspectHealthAsync()
+    internal static async Task<HealthEvidence> InspectHealthAsync()
     {
         using SocketsHttpHandler handler = new SocketsHttpHandler
         {
@@ -400,7 +400,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, endpoint);
             // Sends a fixed Host header, so the request reaches the service's host binding
             // whichever loopback literal is in the URL.
-            request.Headers.Host = "zallaro.codex";
+            request.Headers.Host = "overlay-host.example";
             using HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             // Ownership needs status 200 and exactly one marker header with the exact value. A
             // declared Content-Length above 16384 is refused before the body is read.

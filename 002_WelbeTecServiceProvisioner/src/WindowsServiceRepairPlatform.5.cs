@@ -30,9 +30,9 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
 
     internal static readonly IReadOnlyList<string> HttpSysServiceStateArguments = Array.AsReadOnly(["http", "show", "servicestate", "view=requestq", "verbose=yes"]);
 
-    private sealed record CommandResult(int ExitCode, string Output);
+    internal sealed record CommandResult(int ExitCode, string Output);
 
-    private static CommandResult RunSystem(string relativeExecutable, IReadOnlyList<string> arguments, int timeoutMs)
+    internal static CommandResult RunSystem(string relativeExecutable, IReadOnlyList<string> arguments, int timeoutMs)
     {
         try
         {

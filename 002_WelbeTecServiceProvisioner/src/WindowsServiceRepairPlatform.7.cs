@@ -7,7 +7,35 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
 {
     private sealed partial record HttpSysRequestQueueEvidence
     {
+        /// <summary>
+        /// The processes of an active queue; an inactive queue serves none.
+        /// </summary>
+        internal IReadOnlyCollection<int> ActiveProcessIds => Active ? ProcessIds : Array.Empty<int>();
+
+        /// <summary>
+        /// The state of the queue's port-80 URL groups: Active when one of them is, None when the
+        /// queue has no port-80 prefix.
+        /// </summary>
+        internal string Port80UrlGroupState =>
+            ActivePort80Prefixes.Length > 0 ? "Active"
+            : AllPort80Prefixes.Length == 0 ? "None"
+            : Port80UrlGroupStatesKnown ? "Inactive" : "Unknown";
     }
+
+    /// <summary>
+    /// The service owns a queue when the queue is active and its processes include the service's
+    /// own.
+    /// </summary>
+    private static bool IsCurrentServiceOwner(HttpSysRequestQueueEvidence queue, int serviceProcessId) =>
+        serviceProcessId > 0 && queue.Active && queue.ProcessIds.Contains(serviceProcessId);
+
+    // The probe attributes the request queue only once both URL reservations are exact, so the
+    // reservation flags are bound here.
+    private static HttpSysRequestQueueAttributionResult InspectHttpSysRequestQueueOwnerAsync(int serviceProcessId, TimeSpan timeout) =>
+        InspectHttpSysRequestQueueAttribution(serviceProcessId, timeout, true, true);
+
+    private static HttpSysRequestQueueAttributionResult InspectHttpSysReservationAttributionForNoQueueOwner(TimeSpan timeout) =>
+        InspectHttpSysReservationOnlyProtection(timeout, true, true);
 
     /// <summary>
     /// Snapshot of one URL group; Port80Prefixes holds only the registered prefixes bound to port

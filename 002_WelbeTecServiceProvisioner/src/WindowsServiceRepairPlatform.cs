@@ -36,113 +36,10 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         this.caller = caller;
     }
 
-    public async Task<ServiceRepairProbeSnapshot> CaptureAsync()
-    {
-        var signature = InspectSignature(ServicePath);
-        var listener = InspectListeners();
-        var helper = InspectInstalledHelper();
-        var hosts = InspectHosts();
-        var service = InspectService();
-        var registeredServiceOwner = InspectRegisteredServiceOwner(service);
-        var urlAcls = InspectUrlReservations();
-        var serviceProbe = await MachineProvisioning.ProbeAsync(
-            request,
-            bundle.Manifest,
-            bundle.ServicePath,
-            caller
-        );
-        // The attribution probe starts before the registrant and listener owner inspection and is
-        // awaited later, so both run in parallel.
-        var httpSysAttribution = ConvergeHttpSysReservationOnlyProtectionAsync(timeout =>
-            InspectHttpSysRequestQueueAttribution(
-                service.ProcessId ?? 0,
-                timeout,
-                urlAcls.Http,
-                urlAcls.Https
-            )
-        );
-        var port80Registrant = InspectPort80Registrant();
-        var listenerOwner = SubstituteReclaimablePort80Registrant(
-            listener.PortOwnerProcessId is { } listenerProcessId
-                ? InspectOwner(listenerProcessId)
-                : null,
-            port80Registrant
-        );
-        // The null check on the probe is part of this chain, so the later null-forgiving uses are
-        // reached only when it is non-null.
-        var ownedHealth =
-            serviceProbe?.GeneratedHttpPortConverged == true &&
-            serviceProbe.Ipv4LoopbackReachable &&
-            serviceProbe.Ipv6LoopbackReachable &&
-            serviceProbe.HttpsLoopbackReachable;
-        var ipv4OwnedHealth = ownedHealth &&
-            IsHealthyForwardingState(serviceProbe!.Ipv4State);
-        var ipv6OwnedHealth = ownedHealth &&
-            IsHealthyForwardingState(serviceProbe!.Ipv6State);
-        var coherentDualStackOwnedHealth = ipv4OwnedHealth && ipv6OwnedHealth;
-        var httpSysAttributed = (await httpSysAttribution).Passed;
-        var listenerPolicy = EvaluateListenerPolicy(
-            listener.RawIpv4,
-            listener.RawIpv6,
-            listener.WildcardOwnerProcessIds,
-            listener.LanOwnerProcessIds,
-            listener.CollectionSucceeded,
-            listener.RawPort80Observed,
-            httpSysAttributed,
-            ipv4OwnedHealth,
-            ipv6OwnedHealth,
-            coherentDualStackOwnedHealth,
-            urlAcls.Http,
-            service.Running,
-            service.Registered && !service.Running,
-            serviceProbe is not null &&
-                IsHealthyForwardingState(serviceProbe.Ipv4State) &&
-                IsHealthyForwardingState(serviceProbe.Ipv6State)
-        );
-        var portOwner = ResolvePortOwner(
-            listener.RawPort80Observed
-                ? listenerOwner
-                : null,
-            registeredServiceOwner,
-            service,
-            urlAcls.Http,
-            ownedHealth
-        );
-
-        return new ServiceRepairProbeSnapshot(
-            signature.Valid,
-            signature.Publisher is not null && IsWelbeTecPublisher(signature),
-            service.Registered,
-            service.BinaryPathMatches,
-            service.AccountCorrect,
-            service.AutomaticStart,
-            service.RecoveryConfigured,
-            service.Running,
-            helper.Exists,
-            helper.SignatureValid,
-            helper.StorageReady,
-            helper.Version,
-            listenerPolicy.Ipv4Probeable,
-            listenerPolicy.Ipv6Probeable,
-            listener.CollectionSucceeded,
-            listener.RawPort80Observed,
-            listener.RawIpv4,
-            listener.RawIpv6,
-            listener.WildcardOwnerProcessIds,
-            listenerPolicy.CoherentDualStackOwnedHealth,
-            listener.LanOwnerProcessIds,
-            listenerPolicy.ForeignPort80Listener,
-            listenerPolicy.OwnedHealthyHttpSysBackend,
-            portOwner,
-            urlAcls.Http,
-            urlAcls.Https,
-            hosts.Ipv4Exact,
-            hosts.Ipv6Exact,
-            serviceProbe is null ? "missing" : serviceProbe.Ipv4State,
-            serviceProbe is null ? "missing" : serviceProbe.Ipv6State,
-            port80Registrant
-        );
-    }
+    /// <summary>
+    /// The machine's state as diagnose and repair evaluate it.
+    /// </summary>
+    public Task<ServiceRepairProbeSnapshot> CaptureAsync() => ProbeAsync(CancellationToken.None);
 
     internal static bool IsHealthyForwardingState(string state) =>
         string.Equals(state, "healthy", StringComparison.Ordinal);
@@ -777,7 +674,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
                     var name in parts
                         .Skip(1)
                         .Where(part =>
-                            part.Equals("zallaro.codex", StringComparison.OrdinalIgnoreCase)
+                            part.Equals("overlay-host.example", StringComparison.OrdinalIgnoreCase)
                         )
                 )
                 {
@@ -791,11 +688,11 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
                 var ipv4Exact =
                     parts.Length == 2 &&
                     parts[0] == "127.0.0.1" &&
-                    parts[1].Equals("zallaro.codex", StringComparison.OrdinalIgnoreCase);
+                    parts[1].Equals("overlay-host.example", StringComparison.OrdinalIgnoreCase);
                 var ipv6Exact =
                     parts.Length == 2 &&
                     parts[0] == "::1" &&
-                    parts[1].Equals("zallaro.codex", StringComparison.OrdinalIgnoreCase);
+                    parts[1].Equals("overlay-host.example", StringComparison.OrdinalIgnoreCase);
                 // An alias entry outside the block, or any form other than the exact two-field
                 // loopback line, invalidates the structure. Duplicates inside the block push the
                 // count above one and fail the exact check.

@@ -36,7 +36,7 @@ internal sealed class WindowsStudioDiscovery : IStudioDiscovery
             Dictionary<int, string?> users = [];
             return Assemble(Scan(), sessionId =>
             {
-                if (!users.TryGetValue(sessionId, out string? sid)) users[sessionId] = sid = WindowsInteractiveSessions.SessionUserSid(sessionId);
+                if (!users.TryGetValue(sessionId, out string? sid)) users[sessionId] = sid = WindowsSessionUsers.SessionUserSid(sessionId);
                 return string.Equals(sid, authenticatedUserSid, StringComparison.OrdinalIgnoreCase);
             });
         }
