@@ -153,13 +153,13 @@ public sealed class StudioDiscoveryTests
             new("127.0.0.1", 47004, 60),
         ]);
 
-        var snapshot = WindowsStudioDiscovery.Assemble(scan, UserSession);
+        var snapshot = WindowsStudioScan.Assemble(scan, UserSession);
         Assert.True(snapshot.Complete);
         var studio = Assert.Single(snapshot.Processes);
         Assert.Equal((20, "200", 1, "1.2.3"), (studio.Pid, studio.CreationId, studio.SessionId, studio.Version));
         Assert.Equal([new WindowsStudioEndpoint("127.0.0.1", 47000), new WindowsStudioEndpoint("::1", 47001)], studio.Endpoints);
 
-        var unreadable = WindowsStudioDiscovery.Assemble(scan with { Processes = [new(20, 10, "200", 1, "WelbeTec.exe", null)] }, UserSession);
+        var unreadable = WindowsStudioScan.Assemble(scan with { Processes = [new(20, 10, "200", 1, "WelbeTec.exe", null)] }, UserSession);
         Assert.False(unreadable.Complete);
         Assert.Empty(unreadable.Processes);
     }

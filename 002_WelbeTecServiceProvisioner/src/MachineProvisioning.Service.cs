@@ -43,7 +43,9 @@ internal static partial class MachineProvisioning
         var created = ServiceExists()
             ? RunSc(true, "config", ServiceName, "binPath=", binaryPath, "start=", "auto", "obj=", "NT AUTHORITY\\LocalService", "DisplayName=", ServiceDisplayName)
             : RunSc(true, "create", ServiceName, "binPath=", binaryPath, "start=", "auto", "obj=", "NT AUTHORITY\\LocalService", "DisplayName=", ServiceDisplayName);
-        if (created != 0 || RunSc(true, "sidtype", ServiceName, "unrestricted") != 0)
+        // The service restarts after a failure; diagnose checks for these recovery actions.
+        if (created != 0 || RunSc(true, "sidtype", ServiceName, "unrestricted") != 0 ||
+            RunSc(true, "failure", ServiceName, "reset=", "86400", "actions=", "restart/5000/restart/5000/restart/5000") != 0)
             throw new ProvisioningException("service_install_failed", true, failureDetail: ServiceLifecycleDiagnostics.FromScmExit(created));
     }
 

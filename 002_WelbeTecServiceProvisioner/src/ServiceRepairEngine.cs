@@ -3,8 +3,75 @@ using System.Text.Json;
 
 namespace WelbeTec.Service.Provisioner;
 
+/// <summary>
+/// What a machine repair ends with: the diagnosis after it, its final progress, and the client
+/// registration it made.
+/// </summary>
+internal sealed record ServiceRepairResult(ServiceDiagnosticReport Report, ServiceRepairProgress Progress, ServiceReferenceMutation? Mutation);
+
 internal static class ServiceRepairEngine
 {
+    /// <summary>
+    /// The elevated machine repair. It runs only for the diagnosis the user approved (the same
+    /// diagnostic id, and for a foreign port owner the same owner fingerprint), journals each
+    /// phase, stops a stale or approved port owner, repairs the installation, and requires the
+    /// repaired machine to be ready for the app. A failure is journaled and reported with a fresh
+    /// diagnosis.
+    /// </summary>
+    internal static async Task<ServiceRepairResult> ExecuteAsync(
+        ProvisioningRequest request,
+        IServiceRepairPlatform platform,
+        IServiceRepairJournalStore journalStore,
+        TimeProvider? clock = null)
+    {
+        clock ??= TimeProvider.System;
+        var prior = journalStore.Load();
+        var probe = await platform.CaptureAsync();
+        var diagnostic = ServiceRepairEvaluator.Diagnose(probe, prior, clock.GetUtcNow());
+        if (request.DiagnosticId is null || !FixedEquals(diagnostic.DiagnosticId, request.DiagnosticId))
+            throw new ServiceRepairOperationException("approval_stale", diagnostic);
+        if (diagnostic.PortOwner.Kind == "protected")
+            throw new ServiceRepairOperationException("protected_owner", diagnostic, false);
+        if (diagnostic.PortOwner.Kind == "foreign" &&
+            (request.ApprovedOwnerFingerprint is null || !FixedEquals(diagnostic.PortOwner.Fingerprint ?? "", request.ApprovedOwnerFingerprint)))
+            throw new ServiceRepairOperationException(ProvisioningErrorCodes.ApprovalRequired, diagnostic);
+
+        var operationId = Guid.NewGuid().ToString("D");
+        var startedAtMs = clock.GetUtcNow().ToUnixTimeMilliseconds();
+        var journal = new ServiceRepairJournalSnapshot(operationId, "diagnosing", startedAtMs, startedAtMs, true, []);
+        var completed = new List<string>();
+        journalStore.Save(journal);
+        try
+        {
+            if (diagnostic.PortOwner.Kind is "foreign" or "verified_stale_welbetec" or "stale_welbetec_registration")
+            {
+                journal = Update(journal, "stopping_owner", completed, clock);
+                journalStore.Save(journal);
+                await platform.StopOwnerAsync(diagnostic.PortOwner);
+                completed.Add(diagnostic.PortOwner.Kind == "foreign" ? "stop_approved_foreign" : "stop_verified_stale");
+            }
+            journal = Update(journal, "repairing_service", completed, clock);
+            journalStore.Save(journal);
+            var mutation = await platform.ApplyMachineRepairAsync();
+            completed.AddRange(["repair_service", "restore_hosts", "restore_url_reservations", "restart_service"]);
+            journal = Update(journal, "verifying", completed, clock);
+            journalStore.Save(journal);
+            var verified = ServiceRepairEvaluator.Diagnose(await platform.CaptureAsync(), Update(journal, "complete", completed, clock), clock.GetUtcNow());
+            if (!ServiceRepairEvaluator.IsReadyForAppActivation(verified)) throw new ProvisioningException("repair_failed", true);
+            journal = Update(journal, "complete", completed, clock);
+            journalStore.Save(journal);
+            return new ServiceRepairResult(verified, Progress(operationId, "complete", 100, completed[^1], false), mutation);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            var failed = TrySaveFailure(journalStore, journal, completed, clock);
+            var report = await CaptureFailureReportAsync(platform, probe, failed, clock);
+            throw exception is ProvisioningException provisioning
+                ? new ServiceRepairOperationException(provisioning.Code, report, provisioning.Retryable)
+                : new ServiceRepairOperationException("repair_failed", report);
+        }
+    }
+
     internal static ServiceRepairProgress Progress(string operationId, string phase, int percent, string action, bool retryable, string? errorCode = null) =>
         new(1, operationId, phase, percent, action, retryable, errorCode);
 

@@ -25,7 +25,7 @@ internal sealed record StudioAppSnapshot(
     string Status,
     bool Complete,
     long CheckedAtMs,
-    string ReasonCode,
+    string? ReasonCode,
     StudioAppProcess[] Processes)
 {
     /// <summary>

@@ -160,7 +160,7 @@ internal static class StudioServiceSnapshotClient
             requestId,
             operation = Operation,
             sentAtMs,
-            app = own,
+            caller = own,
             authentication = new
             {
                 credentialId = request.CredentialId.ToString("D"),
@@ -168,7 +168,7 @@ internal static class StudioServiceSnapshotClient
                 nonce,
                 signature
             },
-            arguments = new { }
+            payload = new { }
         };
         using JsonDocument unsigned = JsonDocument.Parse(JsonSerializer.SerializeToUtf8Bytes(Envelope(""), JsonOptions));
         byte[] canonical = Canonicalize(unsigned.RootElement);
@@ -292,8 +292,8 @@ internal static class StudioServiceSnapshotClient
                 return StudioServiceSnapshotOutput.Unknown(code, invocationStarted, receivedAt) with { ServiceVersion = serviceVersion };
             }
             JsonElement result = root.GetProperty("result");
-            Exact(result, "diagnostic");
-            JsonElement diagnostic = result.GetProperty("diagnostic");
+            Exact(result, "studioService");
+            JsonElement diagnostic = result.GetProperty("studioService");
             // The diagnostic object is limited to 60 KiB of raw JSON, leaving room within the 64
             // KiB frame for the envelope.
             if (Encoding.UTF8.GetByteCount(diagnostic.GetRawText()) > 60 * 1024) throw Failure("snapshot_response_invalid");

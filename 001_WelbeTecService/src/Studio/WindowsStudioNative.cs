@@ -2,7 +2,6 @@ using System;
 using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
-using WelbeTec.Service.Runtime;
 
 namespace WelbeTec.Service.Studio;
 internal sealed record WindowsStudioEndpoint(string Host,int Port);

@@ -21,9 +21,12 @@ internal sealed class WindowsStudioServiceContextInspector : IStudioServiceConte
         using Process self = Process.GetCurrentProcess();
         using WindowsIdentity account = WindowsIdentity.GetCurrent(TokenAccessLevels.Query);
         using WindowsIdentity? impersonated = WindowsIdentity.GetCurrent(ifImpersonating: true);
+        // The creation time as the raw FILETIME, the form the provisioner reads for the pipe's
+        // server process.
+        if (!GetProcessTimes(self.SafeHandle, out long created, out _, out _, out _)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         return new StudioServiceContext(
             processId,
-            ((ulong)self.StartTime.ToFileTimeUtc()).ToString(),
+            ((ulong)created).ToString(),
             ProcessIdToSessionId((uint)processId, out uint session) ? (int)session : -1,
             account.User?.IsWellKnown(WellKnownSidType.LocalServiceSid) == true,
             impersonated is null,
@@ -57,6 +60,9 @@ internal sealed class WindowsStudioServiceContextInspector : IStudioServiceConte
             CloseServiceHandle(manager);
         }
     }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetProcessTimes(Microsoft.Win32.SafeHandles.SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
