@@ -56,10 +56,13 @@ internal static class ServiceRepairEngine
             completed.AddRange(["repair_service", "restore_hosts", "restore_url_reservations", "restart_service"]);
             journal = Update(journal, "verifying", completed, clock);
             journalStore.Save(journal);
-            var verified = ServiceRepairEvaluator.Diagnose(await platform.CaptureAsync(), Update(journal, "complete", completed, clock), clock.GetUtcNow());
+            // A completed repair leaves no journal behind, so the repaired machine is judged as
+            // the next diagnosis will see it.
+            var verified = ServiceRepairEvaluator.Diagnose(await platform.CaptureAsync(), null, clock.GetUtcNow());
             if (!ServiceRepairEvaluator.IsReadyForAppActivation(verified)) throw new ProvisioningException("repair_failed", true);
             journal = Update(journal, "complete", completed, clock);
             journalStore.Save(journal);
+            journalStore.Clear();
             return new ServiceRepairResult(verified, Progress(operationId, "complete", 100, completed[^1], false), mutation);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)

@@ -419,7 +419,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         var activeRequestQueues = requestQueues
             .Where(queue => queue.Active)
             .ToArray();
-        var activeUrlGroupCount = activeRequestQueues.Sum(queue => queue.ActivePort80Prefixes.Length);
+        var activeUrlGroupCount = activeRequestQueues.Count(queue => queue.ActivePort80Prefixes.Length > 0);
         var boundedRoutingEvidence = SummarizeActivePort80RoutingEvidence(requestQueues, serviceProcessId);
         activePort80RoutingEvidence = boundedRoutingEvidence;
         HttpSysRequestQueueAttributionResult Classify(
@@ -431,8 +431,8 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
                 detail,
                 boundedRoutingEvidence);
         }
-        // Any second active port-80 prefix, or an active queue with several active processes,
-        // means port-80 routing is shared. This is reported as foreign before loopback filtering,
+        // A second active queue holding port-80 prefixes, or an active queue with several active
+        // processes, means port-80 routing is shared. This is reported as foreign before loopback filtering,
         // so a non-loopback prefix beside the service's own still blocks attribution.
         if (activeUrlGroupCount > 1
             || activeRequestQueues.Any(queue => queue.ActiveProcessIds.Count > 1))
@@ -488,7 +488,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
                     HttpSysRequestQueueAttributionDetail.None);
             }
             // With no active loopback prefix, protection is claimed only when exactly one active
-            // port-80 prefix exists; zero means nothing is bound.
+            // queue holds port-80 prefixes; zero means nothing is bound.
             if (activeUrlGroupCount != 1)
             {
                 return Classify(
