@@ -1,15 +1,10 @@
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Reflection.PortableExecutable;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Win32.SafeHandles;
 using WelbeTec.Service.Security;
 
 namespace WelbeTec.Service.Provisioner;
@@ -26,7 +21,6 @@ internal static class SecurityVerifier
     /// </summary>
     internal const string ManifestFileName = "WelbeTec.Service.Bundle.json";
     private const int MaximumManifestBytes = 64 * 1024;
-    private const uint ProcessQueryLimitedInformation = 0x1000;
     private static readonly JsonSerializerOptions ManifestJsonOptions = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -210,10 +204,9 @@ internal static class SecurityVerifier
     {
         try
         {
-            using var process = OpenProcess(ProcessQueryLimitedInformation, false, (uint)request.AppProcessId);
-            if (process.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
-            if (!ProcessIdToSessionId((uint)request.AppProcessId, out var session)) throw new Win32Exception(Marshal.GetLastWin32Error());
-            var path = ImagePath(process);
+            using var process = NativeProcesses.Open((uint)request.AppProcessId);
+            var session = NativeProcesses.SessionId((uint)request.AppProcessId);
+            var path = NativeProcesses.ImagePath(process);
             if (!string.Equals(Path.GetFileName(path), "WelbeTec.exe", StringComparison.OrdinalIgnoreCase)) throw new ProvisioningException("helper_failed");
             string hash;
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -230,7 +223,7 @@ internal static class SecurityVerifier
                 if (!string.Equals(thumbprint, signerThumbprint, StringComparison.OrdinalIgnoreCase)) throw new ProvisioningException("helper_failed");
             }
             var caller = new CallerIdentity(request.InstallationId.ToString("D"), request.Channel, request.Architecture, "app",
-                TokenUserSid(process), (int)session, request.AppProcessId, hash, thumbprint, request.AppVersion);
+                NativeProcesses.TokenUserSid(process), session, request.AppProcessId, hash, thumbprint, request.AppVersion);
             RequireCaller(caller, request);
             return caller;
         }
@@ -260,32 +253,4 @@ internal static class SecurityVerifier
             throw new ProvisioningException("helper_failed");
         }
     }
-
-    private static string ImagePath(SafeProcessHandle process)
-    {
-        var buffer = new StringBuilder(32_768);
-        var length = buffer.Capacity;
-        if (!QueryFullProcessImageName(process, 0, buffer, ref length)) throw new Win32Exception(Marshal.GetLastWin32Error());
-        return buffer.ToString(0, length);
-    }
-
-    private static string TokenUserSid(SafeProcessHandle process)
-    {
-        if (!OpenProcessToken(process, (uint)TokenAccessLevels.Query, out var token)) throw new Win32Exception(Marshal.GetLastWin32Error());
-        using (token)
-        using (var identity = new WindowsIdentity(token.DangerousGetHandle()))
-            return identity.User?.Value ?? throw new ProvisioningException("helper_failed");
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern SafeProcessHandle OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
-    private static extern bool QueryFullProcessImageName(SafeProcessHandle process, int flags, StringBuilder exeName, ref int size);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool OpenProcessToken(SafeProcessHandle process, uint desiredAccess, out SafeAccessTokenHandle token);
 }

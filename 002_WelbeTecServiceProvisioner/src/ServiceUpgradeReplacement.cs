@@ -59,12 +59,13 @@ internal static class ServiceUpgradeReplacement
             token.ThrowIfCancellationRequested();
 
             var state = readState();
-            if (state is WindowsServiceRuntimeState.Stopped)
+            // A finished deletion leaves the service absent.
+            if (state is WindowsServiceRuntimeState.Stopped or WindowsServiceRuntimeState.Absent)
             {
                 return;
             }
-            // Any state other than Stopped or DeletePending means something else has claimed the
-            // service name.
+            // Any state other than Stopped, Absent or DeletePending means something else has
+            // claimed the service name.
             if (state is not WindowsServiceRuntimeState.DeletePending)
             {
                 throw new ProvisioningException("service_remove_failed", true);

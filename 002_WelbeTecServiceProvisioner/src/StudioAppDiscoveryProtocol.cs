@@ -80,8 +80,6 @@ internal static class StudioAppDiscovery
 /// </summary>
 internal static class StudioAppDiscoveryProtocol
 {
-    private const uint ProcessQueryLimitedInformation = 0x1000;
-    private const uint Synchronize = 0x00100000;
     private const int MediumIntegrityRid = 0x2000;
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
@@ -96,20 +94,24 @@ internal static class StudioAppDiscoveryProtocol
         internal int ProcessId { get; } = processId;
         internal string CreationId { get; } = creationId;
 
-        internal bool HasExited => WaitForSingleObject(Handle, 0) == 0;
+        internal bool HasExited => NativeProcesses.HasExited(Handle);
 
         public void Dispose() => Handle.Dispose();
     }
 
     internal static CallerPin PinCaller(int appProcessId)
     {
-        var handle = OpenProcess(ProcessQueryLimitedInformation | Synchronize, false, (uint)appProcessId);
-        if (handle.IsInvalid || !GetProcessTimes(handle, out var created, out _, out _, out _))
+        SafeProcessHandle? handle = null;
+        try
         {
-            handle.Dispose();
+            handle = NativeProcesses.Open((uint)appProcessId, NativeProcesses.QueryLimitedInformation | NativeProcesses.Synchronize);
+            return new CallerPin(handle, appProcessId, NativeProcesses.CreationId(handle));
+        }
+        catch (Win32Exception)
+        {
+            handle?.Dispose();
             throw new StudioAppDiscoveryException("caller_unavailable");
         }
-        return new CallerPin(handle, appProcessId, ((ulong)created).ToString());
     }
 
     /// <summary>
@@ -144,8 +146,7 @@ internal static class StudioAppDiscoveryProtocol
     private static StudioScopeEvidence CaptureScope(Context context, CallerPin pin, StudioScan scan)
     {
         using var helper = WindowsIdentity.GetCurrent(TokenAccessLevels.Query);
-        if (!OpenProcessToken(pin.Handle, (uint)TokenAccessLevels.Query, out var appToken)) throw new Win32Exception(Marshal.GetLastWin32Error());
-        using (appToken)
+        using (var appToken = NativeProcesses.OpenToken(pin.Handle))
         using (var app = new WindowsIdentity(appToken.DangerousGetHandle()))
         {
             var self = scan.Processes.FirstOrDefault(process => process.Pid == (uint)Environment.ProcessId);
@@ -194,18 +195,6 @@ internal static class StudioAppDiscoveryProtocol
         }
         return buffer;
     }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern SafeProcessHandle OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetProcessTimes(SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern uint WaitForSingleObject(SafeProcessHandle handle, uint milliseconds);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool OpenProcessToken(SafeProcessHandle process, uint desiredAccess, out SafeAccessTokenHandle token);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool GetTokenInformation(SafeAccessTokenHandle token, int informationClass, IntPtr information, int length, out int returnLength);

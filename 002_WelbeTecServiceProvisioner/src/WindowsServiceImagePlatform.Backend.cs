@@ -127,9 +127,6 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
 
     private sealed partial class NativeBackend
     {
-        private const uint ProcessQueryLimitedInformation = 0x1000;
-        private const uint ProcessTerminate = 0x0001;
-        private const uint Synchronize = 0x00100000;
         private static string Root => ServicePaths.Root;
         private readonly string image;
         private readonly IReadOnlyCollection<string> approvedThumbprints;
@@ -227,26 +224,11 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         /// </summary>
         private static ProcessIdentity OpenIdentity(int pid, bool required)
         {
-            var handle = OpenProcess(ProcessQueryLimitedInformation | Synchronize | (required ? ProcessTerminate : 0), false, (uint)pid);
-            if (handle.IsInvalid)
-            {
-                var error = Marshal.GetLastWin32Error();
-                handle.Dispose();
-                throw new Win32Exception(error);
-            }
+            var handle = NativeProcesses.Open((uint)pid, NativeProcesses.QueryLimitedInformation | NativeProcesses.Synchronize | (required ? NativeProcesses.Terminate : 0));
             try
             {
-                if (!GetProcessTimes(handle, out var created, out _, out _, out _) || !ProcessIdToSessionId((uint)pid, out var session))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-                var path = new StringBuilder(32_768);
-                var length = path.Capacity;
-                if (!QueryFullProcessImageNameW(handle, 0, path, ref length)) throw new Win32Exception(Marshal.GetLastWin32Error());
-                if (!OpenProcessToken(handle, (uint)TokenAccessLevels.Query, out var token)) throw new Win32Exception(Marshal.GetLastWin32Error());
-                string sid;
-                using (token)
-                using (var identity = new WindowsIdentity(token.DangerousGetHandle()))
-                    sid = identity.User?.Value ?? throw Failure();
-                return new ProcessIdentity(handle, (ulong)created, sid, checked((int)session), path.ToString(0, length));
+                return new ProcessIdentity(handle, ulong.Parse(NativeProcesses.CreationId(handle)), NativeProcesses.TokenUserSid(handle),
+                    NativeProcesses.SessionId((uint)pid), NativeProcesses.ImagePath(handle));
             }
             catch
             {
@@ -255,7 +237,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             }
         }
 
-        private static bool HasExited(SafeProcessHandle handle) => WaitForSingleObject(handle, 0) == 0;
+        private static bool HasExited(SafeProcessHandle handle) => NativeProcesses.HasExited(handle);
 
         /// <summary>
         /// Reads a WMI CIM_DATETIME (yyyyMMddHHmmss.ffffff followed by the UTC offset in minutes)
@@ -295,23 +277,5 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool QueryServiceStatusEx(NativeServiceHandle service, int infoLevel, out ServiceStatus status, int bufferSize, out int bytesNeeded);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern SafeProcessHandle OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GetProcessTimes(SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
-
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool QueryFullProcessImageNameW(SafeProcessHandle process, int flags, StringBuilder exeName, ref int size);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(SafeProcessHandle process, uint desiredAccess, out SafeAccessTokenHandle token);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern uint WaitForSingleObject(SafeProcessHandle handle, uint milliseconds);
     }
 }

@@ -4,7 +4,6 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
 
@@ -17,8 +16,6 @@ namespace WelbeTec.Service.Provisioner;
 /// </summary>
 internal sealed class WindowsStudioSnapshotPlatform : IStudioSnapshotPlatform
 {
-    private const uint ProcessQueryLimitedInformation = 0x1000;
-
     public CallerIdentity GetOwnIdentity(ProvisioningRequest request, VerifiedBundle bundle)
     {
         var path = Environment.ProcessPath ?? throw StudioServiceSnapshotClient.Failure("snapshot_caller_invalid");
@@ -87,15 +84,11 @@ internal sealed class WindowsStudioSnapshotPlatform : IStudioSnapshotPlatform
             try
             {
                 if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var processId)) throw new Win32Exception(Marshal.GetLastWin32Error());
-                using var process = OpenProcess(ProcessQueryLimitedInformation, false, processId);
-                if (process.IsInvalid || !GetProcessTimes(process, out var created, out _, out _, out _)) throw new Win32Exception(Marshal.GetLastWin32Error());
-                var path = new StringBuilder(32_768);
-                var length = path.Capacity;
-                if (!QueryFullProcessImageNameW(process, 0, path, ref length)) throw new Win32Exception(Marshal.GetLastWin32Error());
-                if (!string.Equals(path.ToString(0, length), ServicePaths.InstalledServiceFile, StringComparison.OrdinalIgnoreCase))
+                using var process = NativeProcesses.Open(processId);
+                if (!string.Equals(NativeProcesses.ImagePath(process), ServicePaths.InstalledServiceFile, StringComparison.OrdinalIgnoreCase))
                     throw StudioServiceSnapshotClient.Failure("snapshot_server_invalid");
                 SecurityVerifier.RequireTrustedInstalledServiceImage(ServicePaths.InstalledServiceFile, bundle.Manifest.PublisherThumbprints);
-                return new StudioSnapshotServerIdentity(checked((int)processId), ((ulong)created).ToString());
+                return new StudioSnapshotServerIdentity(checked((int)processId), NativeProcesses.CreationId(process));
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
@@ -108,13 +101,4 @@ internal sealed class WindowsStudioSnapshotPlatform : IStudioSnapshotPlatform
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint serverProcessId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern SafeProcessHandle OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetProcessTimes(SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool QueryFullProcessImageNameW(SafeProcessHandle process, int flags, StringBuilder exeName, ref int size);
 }

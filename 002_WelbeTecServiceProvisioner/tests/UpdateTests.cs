@@ -38,6 +38,29 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("archive", failing.Steps[^1]);
     }
 
+    [Fact]
+    public async Task APendingDeletionEndsWhenTheServiceIsGone_AndAForeignClaimOrTimeoutFails()
+    {
+        static Func<WindowsServiceRuntimeState> States(params WindowsServiceRuntimeState[] states)
+        {
+            var next = new Queue<WindowsServiceRuntimeState>(states);
+            return () => next.Count > 1 ? next.Dequeue() : next.Peek();
+        }
+        static Task NoDelay(TimeSpan wait, CancellationToken token) => Task.CompletedTask;
+
+        await ServiceUpgradeReplacement.WaitForPendingDeletionAsync(
+            States(WindowsServiceRuntimeState.DeletePending, WindowsServiceRuntimeState.DeletePending, WindowsServiceRuntimeState.Absent),
+            elapsed: () => TimeSpan.Zero, delay: NoDelay);
+
+        var claimed = await Assert.ThrowsAsync<ProvisioningException>(() => ServiceUpgradeReplacement.WaitForPendingDeletionAsync(
+            States(WindowsServiceRuntimeState.DeletePending, WindowsServiceRuntimeState.Running), elapsed: () => TimeSpan.Zero, delay: NoDelay));
+        Assert.Equal("service_remove_failed", claimed.Code);
+
+        var timedOut = await Assert.ThrowsAsync<ProvisioningException>(() => ServiceUpgradeReplacement.WaitForPendingDeletionAsync(
+            States(WindowsServiceRuntimeState.DeletePending), elapsed: () => TimeSpan.FromSeconds(20), delay: NoDelay));
+        Assert.NotNull(timedOut.FailureDetail);
+    }
+
     private sealed class RecordingLifecycle : IServiceLifecyclePlatform
     {
         internal readonly List<string> Steps = [];

@@ -1,10 +1,8 @@
-using System.ComponentModel;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
-using System.Text;
 using Microsoft.Win32.SafeHandles;
 using WelbeTec.Service.Security;
 
@@ -16,14 +14,12 @@ namespace WelbeTec.Service.Control;
 /// </summary>
 internal sealed class WindowsPeerInspectionPlatform : IWindowsPeerInspectionPlatform
 {
-    private const uint ProcessQueryLimitedInformation = 0x1000;
-
     public void RunAsClient(NamedPipeServerStream pipe, PipeStreamImpersonationWorker worker) => pipe.RunAsClient(worker);
 
     public bool TryGetClientProcessId(NamedPipeServerStream pipe, out uint processId) =>
         GetNamedPipeClientProcessId(pipe.SafePipeHandle, out processId);
 
-    public bool TryGetSessionId(uint processId, out uint sessionId) => ProcessIdToSessionId(processId, out sessionId);
+    public bool TryGetSessionId(uint processId, out uint sessionId) => NativeProcesses.ProcessIdToSessionId(processId, out sessionId);
 
     /// <summary>
     /// Only the impersonation token counts: without one the service's own account would be
@@ -35,19 +31,9 @@ internal sealed class WindowsPeerInspectionPlatform : IWindowsPeerInspectionPlat
         return identity?.User?.Value ?? string.Empty;
     }
 
-    public SafeProcessHandle OpenProcess(uint processId)
-    {
-        SafeProcessHandle handle = OpenProcess(ProcessQueryLimitedInformation, false, processId);
-        return handle.IsInvalid ? throw new Win32Exception(Marshal.GetLastWin32Error()) : handle;
-    }
+    public SafeProcessHandle OpenProcess(uint processId) => NativeProcesses.Open(processId);
 
-    public string GetProcessImagePath(SafeProcessHandle process)
-    {
-        StringBuilder buffer = new(32_768);
-        int length = buffer.Capacity;
-        if (!QueryFullProcessImageName(process, 0, buffer, ref length)) throw new Win32Exception(Marshal.GetLastWin32Error());
-        return buffer.ToString(0, length);
-    }
+    public string GetProcessImagePath(SafeProcessHandle process) => NativeProcesses.ImagePath(process);
 
     public string HashExecutable(string path)
     {
@@ -72,13 +58,4 @@ internal sealed class WindowsPeerInspectionPlatform : IWindowsPeerInspectionPlat
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern SafeProcessHandle OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
-    private static extern bool QueryFullProcessImageName(SafeProcessHandle process, int flags, StringBuilder exeName, ref int size);
 }

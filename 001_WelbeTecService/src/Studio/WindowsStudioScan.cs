@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Runtime.InteropServices;
-using System.Text;
 using Microsoft.Win32.SafeHandles;
 
 namespace WelbeTec.Service.Studio;
@@ -27,7 +26,6 @@ internal static class WindowsStudioScan
     // Parent links followed from an endpoint's owner to its studio; a deeper chain is not the
     // studio's.
     private const int MaximumLineage = 64;
-    private const uint ProcessQueryLimitedInformation = 0x1000;
 
     /// <summary>
     /// The studio processes in the user's sessions.
@@ -110,13 +108,25 @@ internal static class WindowsStudioScan
             ProcessEntry entry = new() { Size = (uint)Marshal.SizeOf<ProcessEntry>() };
             for (bool more = Process32First(snapshot, ref entry); more; more = Process32Next(snapshot, ref entry))
             {
-                if (entry.ProcessId == 0 || !ProcessIdToSessionId(entry.ProcessId, out uint session)) continue;
-                using SafeProcessHandle handle = OpenProcess(ProcessQueryLimitedInformation, false, entry.ProcessId);
+                if (entry.ProcessId == 0 || !NativeProcesses.ProcessIdToSessionId(entry.ProcessId, out uint session)) continue;
                 // A process that cannot be opened has no creation id to bind it, so it is not a
                 // link in any studio's lineage.
-                if (handle.IsInvalid || !GetProcessTimes(handle, out long created, out _, out _, out _)) continue;
-                string? version = entry.ExeFile.Equals(StudioImageName, StringComparison.OrdinalIgnoreCase) ? ReadVersion(handle) : null;
-                processes.Add(new StudioScanProcess(entry.ProcessId, entry.ParentProcessId, ((ulong)created).ToString(), (int)session, entry.ExeFile, version));
+                SafeProcessHandle handle;
+                string creationId;
+                try
+                {
+                    handle = NativeProcesses.Open(entry.ProcessId);
+                    creationId = NativeProcesses.CreationId(handle);
+                }
+                catch (Win32Exception)
+                {
+                    continue;
+                }
+                using (handle)
+                {
+                    string? version = entry.ExeFile.Equals(StudioImageName, StringComparison.OrdinalIgnoreCase) ? ReadVersion(handle) : null;
+                    processes.Add(new StudioScanProcess(entry.ProcessId, entry.ParentProcessId, creationId, (int)session, entry.ExeFile, version));
+                }
             }
         }
         List<StudioScanEndpoint> endpoints = [.. ReadListeners(2), .. ReadListeners(23)];
@@ -125,10 +135,9 @@ internal static class WindowsStudioScan
 
     private static string? ReadVersion(SafeProcessHandle handle)
     {
-        StringBuilder path = new(32_768);
-        int length = path.Capacity;
-        if (!QueryFullProcessImageName(handle, 0, path, ref length)) return null;
-        FileVersionInfo info = FileVersionInfo.GetVersionInfo(path.ToString(0, length));
+        FileVersionInfo info;
+        try { info = FileVersionInfo.GetVersionInfo(NativeProcesses.ImagePath(handle)); }
+        catch (Exception exception) when (exception is Win32Exception or FileNotFoundException) { return null; }
         return $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}";
     }
 
@@ -199,18 +208,6 @@ internal static class WindowsStudioScan
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "Process32NextW")]
     private static extern bool Process32Next(SafeFileHandle snapshot, ref ProcessEntry entry);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern SafeProcessHandle OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetProcessTimes(SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
-    private static extern bool QueryFullProcessImageName(SafeProcessHandle process, int flags, StringBuilder exeName, ref int size);
 
     [DllImport("iphlpapi.dll")]
     private static extern int GetExtendedTcpTable(IntPtr table, ref int size, bool order, int family, int tableClass, int reserved);

@@ -23,11 +23,10 @@ internal sealed class WindowsStudioServiceContextInspector : IStudioServiceConte
         using WindowsIdentity? impersonated = WindowsIdentity.GetCurrent(ifImpersonating: true);
         // The creation time as the raw FILETIME, the form the provisioner reads for the pipe's
         // server process.
-        if (!GetProcessTimes(self.SafeHandle, out long created, out _, out _, out _)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         return new StudioServiceContext(
             processId,
-            ((ulong)created).ToString(),
-            ProcessIdToSessionId((uint)processId, out uint session) ? (int)session : -1,
+            NativeProcesses.CreationId(self.SafeHandle),
+            NativeProcesses.ProcessIdToSessionId((uint)processId, out uint session) ? (int)session : -1,
             account.User?.IsWellKnown(WellKnownSidType.LocalServiceSid) == true,
             impersonated is null,
             RegisteredProcessId() == processId);
@@ -60,12 +59,6 @@ internal sealed class WindowsStudioServiceContextInspector : IStudioServiceConte
             CloseServiceHandle(manager);
         }
     }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetProcessTimes(Microsoft.Win32.SafeHandles.SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "OpenSCManagerW")]
     private static extern IntPtr OpenSCManager(string? machineName, string? databaseName, uint desiredAccess);
