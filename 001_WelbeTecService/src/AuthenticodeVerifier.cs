@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 namespace WelbeTec.Service;
 
@@ -53,6 +54,15 @@ internal static class AuthenticodeVerifier
                 Marshal.FreeHGlobal(fileInfo);
             }
         }
+    }
+
+    /// <summary>
+    /// The signer's certificate of a file that RequireTrusted accepts.
+    /// </summary>
+    internal static X509Certificate2 ReadTrustedSigner(string path)
+    {
+        RequireTrusted(path);
+        return new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -8,7 +8,7 @@ namespace WelbeTec.Service;
 
 /// <summary>
 /// The questions both programs ask of a process by its handle: its creation time, session, image
-/// and token. Compiled into both programs.
+/// and token, and which process is at the other end of a pipe. Compiled into both programs.
 /// </summary>
 internal static class NativeProcesses
 {
@@ -59,6 +59,9 @@ internal static class NativeProcesses
 
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern SafeProcessHandle OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);

@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -28,8 +27,5 @@ internal static class ElevatedResultPipe
     /// True only when the connected client is the process that was started as the child.
     /// </summary>
     internal static bool IsExpectedClient(NamedPipeServerStream pipe, int processId) =>
-        GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var clientProcessId) && clientProcessId == (uint)processId;
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeClientProcessId(Microsoft.Win32.SafeHandles.SafePipeHandle pipe, out uint clientProcessId);
+        NativeProcesses.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var clientProcessId) && clientProcessId == (uint)processId;
 }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Reflection.PortableExecutable;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WelbeTec.Service.Security;
@@ -111,7 +110,8 @@ internal static class SecurityVerifier
         string thumbprint;
         try
         {
-            thumbprint = ReadTrustedSigner(path).Thumbprint.ToLowerInvariant();
+            using var certificate = AuthenticodeVerifier.ReadTrustedSigner(path);
+            thumbprint = certificate.Thumbprint.ToLowerInvariant();
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -142,7 +142,7 @@ internal static class SecurityVerifier
     {
         try
         {
-            using var certificate = ReadTrustedSigner(path);
+            using var certificate = AuthenticodeVerifier.ReadTrustedSigner(path);
             if (!InstalledServicePredecessorTrust.HasTrustedAuthority(ReadAcl(path))) return false;
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             if (stream.Length > InstalledServicePredecessorTrust.MaximumImageBytes) return false;
@@ -173,12 +173,6 @@ internal static class SecurityVerifier
     }
 
     private static string ProvisionerVersion => typeof(SecurityVerifier).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
-
-    private static X509Certificate2 ReadTrustedSigner(string path)
-    {
-        AuthenticodeVerifier.RequireTrusted(path);
-        return new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-    }
 
     private static WindowsServiceImagePlatform.Acl ReadAcl(string path)
     {
@@ -218,7 +212,7 @@ internal static class SecurityVerifier
             }
             else
             {
-                using var certificate = ReadTrustedSigner(path);
+                using var certificate = AuthenticodeVerifier.ReadTrustedSigner(path);
                 thumbprint = certificate.Thumbprint.ToLowerInvariant();
                 if (!string.Equals(thumbprint, signerThumbprint, StringComparison.OrdinalIgnoreCase)) throw new ProvisioningException("helper_failed");
             }

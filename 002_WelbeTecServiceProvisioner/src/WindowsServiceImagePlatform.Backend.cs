@@ -1,9 +1,7 @@
 using System.Collections;
-using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using System.Text;
 using Microsoft.Win32.SafeHandles;
 
 namespace WelbeTec.Service.Provisioner;
@@ -76,18 +74,12 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
     {
         public int Next(object[] values, out uint fetched) => ((IFixedEnumVariant)enumVariant).Next(1, values, out fetched);
 
-        public void Dispose()
-        {
-            if (Marshal.IsComObject(enumVariant)) Marshal.FinalReleaseComObject(enumVariant);
-        }
+        public void Dispose() => NativeBackend.Release(enumVariant);
     }
 
     private sealed partial class NativeImageWmiTransport
     {
-        public void Release(object value)
-        {
-            if (value is not null && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
-        }
+        public void Release(object value) => NativeBackend.Release(value);
     }
 
     private sealed record ServiceState(int Pid, bool Running, ServiceConfiguration? Configuration);
@@ -213,7 +205,10 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             // keeps none between calls.
         }
 
-        private static void Release(object? value)
+        /// <summary>
+        /// Releases a COM object at once; anything else is left to the runtime.
+        /// </summary>
+        internal static void Release(object? value)
         {
             if (value is not null && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
         }

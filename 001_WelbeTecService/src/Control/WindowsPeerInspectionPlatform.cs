@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
@@ -17,7 +16,7 @@ internal sealed class WindowsPeerInspectionPlatform : IWindowsPeerInspectionPlat
     public void RunAsClient(NamedPipeServerStream pipe, PipeStreamImpersonationWorker worker) => pipe.RunAsClient(worker);
 
     public bool TryGetClientProcessId(NamedPipeServerStream pipe, out uint processId) =>
-        GetNamedPipeClientProcessId(pipe.SafePipeHandle, out processId);
+        NativeProcesses.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out processId);
 
     public bool TryGetSessionId(uint processId, out uint sessionId) => NativeProcesses.ProcessIdToSessionId(processId, out sessionId);
 
@@ -51,11 +50,7 @@ internal sealed class WindowsPeerInspectionPlatform : IWindowsPeerInspectionPlat
         {
             return new ServicePeerSignature(identityDigest, string.Empty);
         }
-        AuthenticodeVerifier.RequireTrusted(path);
-        using X509Certificate2 certificate = new(X509Certificate.CreateFromSignedFile(path));
+        using X509Certificate2 certificate = AuthenticodeVerifier.ReadTrustedSigner(path);
         return new ServicePeerSignature(certificate.Thumbprint, certificate.Subject);
     }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
 }
