@@ -393,7 +393,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         return new HealthEvidence(true, true, true, string.Equals(ipv4.LeaseState, ipv6.LeaseState, StringComparison.Ordinal) ? ipv4.LeaseState : "unknown", string.Equals(ipv4.ForwardingState, ipv6.ForwardingState, StringComparison.Ordinal) ? ipv4.ForwardingState : "degraded", ipv4.ServiceVersion, ipv4.ProtocolVersion);
     }
 
-    private static async Task<ServiceEndpointHealthEvidence> InspectHealthEndpointAsync(HttpClient client, string endpoint)
+    internal static async Task<ServiceEndpointHealthEvidence> InspectHealthEndpointAsync(HttpClient client, string endpoint)
     {
         try
         {
@@ -432,8 +432,9 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             // Unrecognised lease values become "unknown", and an endpoint with lease "unknown" is
             // never reported as owned.
             string leaseState = ((ownerState == "active" || ownerState == "none" || ownerState == "expired") ? ownerState : "unknown");
-            // Unrecognised forwarding values are treated as "degraded".
-            string forwardingState = ((reportedForwardingState == "healthy" || reportedForwardingState == "degraded" || reportedForwardingState == "unavailable") ? reportedForwardingState : "degraded");
+            // Unrecognised forwarding values are treated as "degraded"; "pending" (a lease that has
+            // forwarded nothing yet) is kept.
+            string forwardingState = ((reportedForwardingState == "healthy" || reportedForwardingState == "pending" || reportedForwardingState == "degraded" || reportedForwardingState == "unavailable") ? reportedForwardingState : "degraded");
             return new ServiceEndpointHealthEvidence(serviceMatches && listenersMatch && serviceVersion != null && protocolVersion.HasValue && leaseState != "unknown", leaseState, forwardingState, serviceVersion, protocolVersion);
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException))

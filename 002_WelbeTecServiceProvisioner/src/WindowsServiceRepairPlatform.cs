@@ -308,7 +308,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
 
     private static ListenerEvidence InspectListeners()
     {
-        var result = RunSystem("netstat.exe", ["-ano", "-p", "TCP"], 10_000);
+        var result = RunSystem("netstat.exe", ["-ano"], 10_000);
         // Listener collection failed. CollectionSucceeded is false, which EvaluateListenerPolicy
         // treats as a foreign listener.
         if (result.ExitCode != 0)

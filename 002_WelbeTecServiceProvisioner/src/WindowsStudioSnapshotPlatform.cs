@@ -58,7 +58,7 @@ internal sealed class WindowsStudioSnapshotPlatform : IStudioSnapshotPlatform
 
     public async Task<IStudioSnapshotTransport> ConnectAsync(CancellationToken cancellationToken)
     {
-        var pipe = new NamedPipeClientStream(".", ServiceControlPipe.Name, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
+        var pipe = new NamedPipeClientStream(".", ServiceControlPipe.Name, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation);
         try
         {
             await pipe.ConnectAsync(cancellationToken);

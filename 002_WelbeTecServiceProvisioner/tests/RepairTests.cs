@@ -1,3 +1,11 @@
+extern alias service;
+
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging.Abstractions;
+using ServiceProxy = service::WelbeTec.Service.Proxy;
+using ServiceRuntime = service::WelbeTec.Service.Runtime;
+
 namespace WelbeTec.Service.Provisioner.Tests;
 
 public sealed class RepairTests : IDisposable
@@ -116,5 +124,52 @@ public sealed class RepairTests : IDisposable
         Assert.Equal(HttpSysRequestQueueAttributionStatus.Attributed, attributed.Status);
         Assert.NotEqual(HttpSysRequestQueueAttributionStatus.Attributed, WindowsServiceRepairPlatform.EvaluateHttpSysRequestQueueAttribution(ServiceState(2400, "HTTP://+:80/"), 2400).Status);
         Assert.Equal(HttpSysRequestQueueAttributionStatus.ProcessMismatch, WindowsServiceRepairPlatform.EvaluateHttpSysRequestQueueAttribution(ServiceState(2401, "HTTP://[::1]:80/"), 2400).Status);
+    }
+
+    [Fact]
+    public async Task TheHealthReaderKeepsTheServicesPendingForwardingForAFreshLease()
+    {
+        static int FreePort()
+        {
+            using var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            return ((IPEndPoint)socket.LocalEndpoint).Port;
+        }
+        int port = FreePort();
+        var routes = new ServiceRuntime.ServiceRouteRegistry(TimeProvider.System);
+        var health = new ServiceRuntime.ServiceHealthState();
+        // The reader sends the fixed Host name, which only a wildcard prefix matches off Windows;
+        // the requests themselves go to loopback. Two listeners, as the service has.
+        var configuration = new ServiceProxy.ServiceListenerConfiguration([$"http://+:{port}/", $"http://127.0.0.1:{FreePort()}/"], ServiceProxy.ServiceListenerConfiguration.Production.ReportedListeners, ServiceProxy.ServiceListenerConfiguration.Production.AcceptedHosts);
+        var service = new ServiceProxy.ServiceHttpService(routes, health, new ServiceProxy.ServiceHttpProxy(health), configuration, NullLogger<ServiceProxy.ServiceHttpService>.Instance);
+        await service.StartAsync(CancellationToken.None);
+        try
+        {
+            for (int attempt = 0; attempt < 200 && !health.BothListenersReady; attempt++) await Task.Delay(10);
+            routes.Register(new ServiceRuntime.OwnerIdentity("0f8fad5b-d9cb-469f-a165-70867728950e", "windows_direct", "S-1-5-21-1000-2000-3000-1001", 1, 4242), "127.0.0.1", 47000);
+            using var client = new HttpClient();
+            var evidence = await WindowsServiceRepairPlatform.InspectHealthEndpointAsync(client, $"http://127.0.0.1:{port}/__welbetec_service/health/v1");
+            Assert.True(evidence.Owned);
+            Assert.Equal(("active", "pending"), (evidence.LeaseState, evidence.ForwardingState));
+            Assert.True(WindowsServiceRepairPlatform.IsPendingForwardingState(WindowsServiceRepairPlatform.CombineHealthEvidence(evidence, evidence).ForwardingState));
+        }
+        finally
+        {
+            await service.StopAsync(CancellationToken.None);
+        }
+    }
+
+    [Fact]
+    public void NetstatListenersOfBothLoopbackFamiliesAreRead()
+    {
+        var evidence = WindowsServiceRepairPlatform.ParseListenerEvidence(string.Join("\r\n",
+            "Active Connections", "", "  Proto  Local Address          Foreign Address        State           PID",
+            "  TCP    127.0.0.1:80           0.0.0.0:0              LISTENING       4",
+            "  TCP    [::1]:80               [::]:0                 LISTENING       4",
+            "  TCP    [::1]:80               [::1]:50000            ESTABLISHED     4",
+            "  UDP    [::1]:80               *:*                                    4"));
+        Assert.Equal([4], evidence.Ipv4OwnerProcessIds);
+        Assert.Equal([4], evidence.Ipv6OwnerProcessIds);
+        Assert.True(evidence.Ipv4 && evidence.Ipv6 && evidence.InspectionSucceeded);
     }
 }
