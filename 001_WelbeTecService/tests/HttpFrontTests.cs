@@ -107,7 +107,17 @@ public sealed class HttpFrontTests : IAsyncLifetime
                     await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                     continue;
                 }
-                var answer = Encoding.UTF8.GetBytes("overlay " + context.Request.Url!.PathAndQuery);
+                if (context.Request.Url!.AbsolutePath.EndsWith("/reset"))
+                {
+                    // Headers and part of the body, then the connection is reset.
+                    context.Response.ContentLength64 = 1000;
+                    await context.Response.OutputStream.WriteAsync(new byte[10]);
+                    await context.Response.OutputStream.FlushAsync();
+                    context.Response.Abort();
+                    continue;
+                }
+                string body = context.Request.HasEntityBody ? $" {context.Request.ContentLength64} {await new StreamReader(context.Request.InputStream).ReadToEndAsync()}" : "";
+                var answer = Encoding.UTF8.GetBytes("overlay " + context.Request.Url!.PathAndQuery + body);
                 context.Response.StatusCode = 200;
                 context.Response.ContentLength64 = answer.Length;
                 await context.Response.OutputStream.WriteAsync(answer);
@@ -119,6 +129,10 @@ public sealed class HttpFrontTests : IAsyncLifetime
         var forwarded = await GetAsync("/overlays/scoreboard/data.json?round=2");
         Assert.Equal(HttpStatusCode.OK, forwarded.StatusCode);
         Assert.Equal("overlay /overlays/scoreboard/data.json?round=2", await forwarded.Content.ReadAsStringAsync());
+        var posted = await _client.PostAsync($"http://127.0.0.1:{_port}/overlays/scoreboard/score", new StringContent("home=3"));
+        Assert.Equal("overlay /overlays/scoreboard/score 6 home=3", await posted.Content.ReadAsStringAsync());
+        using (var bounded = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            await Assert.ThrowsAsync<HttpRequestException>(() => _client.GetAsync($"http://127.0.0.1:{_port}/overlays/reset", bounded.Token));
 
         using var client = new ClientWebSocket();
         await client.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/overlays/scoreboard/socket"), CancellationToken.None);

@@ -7,13 +7,15 @@ namespace WelbeTec.Service.Proxy;
 /// <summary>
 /// Forwards one accepted request to the overlay server that holds the route lease: plain HTTP with
 /// its method, headers and body streamed both ways, or a WebSocket relayed frame by frame in both
-/// directions until one side ends. Failures are left to the caller, which answers and records them.
+/// directions until one side ends. Failures are left to the caller, which answers and records them
+/// (a response whose body has started is aborted first).
 /// </summary>
 internal sealed class ServiceHttpProxy(ServiceHealthState health)
 {
-    // Headers that belong to one connection and are never passed on.
+    // Headers that belong to one connection and are never passed on. A request's Content-Length
+    // travels with its body; a response's is set through ContentLength64.
     private static readonly HashSet<string> HopByHopHeaders = new(
-        ["Connection", "Keep-Alive", "Proxy-Authenticate", "Proxy-Authorization", "Proxy-Connection", "TE", "Trailer", "Transfer-Encoding", "Upgrade", "Content-Length"],
+        ["Connection", "Keep-Alive", "Proxy-Authenticate", "Proxy-Authorization", "Proxy-Connection", "TE", "Trailer", "Transfer-Encoding", "Upgrade"],
         StringComparer.OrdinalIgnoreCase);
     // Waiting for the overlay server's response headers is bounded; a body may then stream for as
     // long as both sides keep it open.
@@ -49,12 +51,19 @@ internal sealed class ServiceHttpProxy(ServiceHealthState health)
         downstream.StatusCode = (int)response.StatusCode;
         foreach (var header in response.Headers.Concat(response.Content.Headers))
         {
-            if (HopByHopHeaders.Contains(header.Key)) continue;
+            if (HopByHopHeaders.Contains(header.Key) || header.Key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) continue;
             foreach (string value in header.Value) downstream.AppendHeader(header.Key, value);
         }
         if (response.Content.Headers.ContentLength is long length) downstream.ContentLength64 = length;
         else downstream.SendChunked = true;
-        await response.Content.CopyToAsync(downstream.OutputStream, cancellationToken);
+        try { await response.Content.CopyToAsync(downstream.OutputStream, cancellationToken); }
+        catch
+        {
+            // The response has started and cannot become a 502 any more: the client sees its
+            // connection end instead of waiting for the rest.
+            downstream.Abort();
+            throw;
+        }
         health.RecordForwardingSuccess();
         downstream.Close();
     }

@@ -193,9 +193,12 @@ internal sealed class ServiceHttpService(
     {
         health.RecordForwardingFailure(failureCode);
         logger.LogWarning("Service request failed with {FailureCode} ({FailureType}).", failureCode, failureType);
-        // A closed response stream means the client already finished; writing would throw from the
-        // fire-and-forget task.
-        if (!response.OutputStream.CanWrite)
+        // A closed or aborted response means the client already finished or was cut off; writing
+        // would throw from the fire-and-forget task. Its stream then throws ObjectDisposedException.
+        bool closed;
+        try { closed = !response.OutputStream.CanWrite; }
+        catch (ObjectDisposedException) { closed = true; }
+        if (closed)
         {
             // The proxy can fail after the client already consumed a terminal
             // stream and closed the listener response. Do not turn that
