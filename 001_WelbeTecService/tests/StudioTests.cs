@@ -102,6 +102,26 @@ public sealed class StudioTests : IDisposable
         Assert.False(presence.Refresh(new string('0', 64)));
     }
 
+    private sealed class ScannedDiscovery(StudioScan scan) : IStudioDiscovery
+    {
+        public WindowsStudioSnapshot Snapshot(string authenticatedUserSid) => WindowsStudioScan.Assemble(scan, session => session == 3);
+    }
+
+    [Fact]
+    public void AStudioWhoseVersionCannotBeReadMakesTheScanIncomplete_AndDemandThenLaunchesNothing()
+    {
+        var scan = new StudioScan(1000, [new(20, 10, "200", 3, "WelbeTec.exe", null)], []);
+        var snapshot = new ScannedDiscovery(scan).Snapshot(SignedRequests.UserSid);
+        Assert.Equal((false, "discovery_incomplete"), (snapshot.Complete, snapshot.ReasonCode));
+
+        var scheduler = new RecordingTaskScheduler();
+        var presence = new StudioPresenceService(_store, scheduler, new FixedSessions(SignedRequests.UserSid, 3), new ScannedDiscovery(scan), TimeProvider.System, NullLogger<StudioPresenceService>.Instance);
+        presence.Configure(Caller(SignedRequests.InstallationId), Peer, SignedRequests.CredentialId, true, null);
+        Assert.NotNull(presence.OpenDocument());
+        presence.Supervise();
+        Assert.Empty(scheduler.Launches);
+    }
+
     [Fact]
     public void TheStudioServiceSnapshotIsAnsweredOnlyToTheProvisioner()
     {
@@ -158,9 +178,5 @@ public sealed class StudioDiscoveryTests
         var studio = Assert.Single(snapshot.Processes);
         Assert.Equal((20, "200", 1, "1.2.3"), (studio.Pid, studio.CreationId, studio.SessionId, studio.Version));
         Assert.Equal([new WindowsStudioEndpoint("127.0.0.1", 47000), new WindowsStudioEndpoint("::1", 47001)], studio.Endpoints);
-
-        var unreadable = WindowsStudioScan.Assemble(scan with { Processes = [new(20, 10, "200", 1, "WelbeTec.exe", null)] }, UserSession);
-        Assert.False(unreadable.Complete);
-        Assert.Empty(unreadable.Processes);
     }
 }

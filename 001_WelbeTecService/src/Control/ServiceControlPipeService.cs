@@ -142,10 +142,17 @@ internal sealed class ServiceControlPipeService(
             return handler.Failure(null, exception.Code, exception.SafeMessage);
         }
         operation = request.Operation;
+        // studio_snapshot asks about the caller's own studios, so it is read as the caller, who
+        // can open them; the service snapshot diagnostic stays unimpersonated.
         return handler.Handle(
             request,
             peer,
-            () => discovery.Snapshot(peer.UserSid),
+            () =>
+            {
+                WindowsStudioSnapshot? snapshot = null;
+                pipe.RunAsClient(() => snapshot = discovery.Snapshot(peer.UserSid));
+                return snapshot!;
+            },
             () => diagnostic.Capture(peer.UserSid, token),
             action => pipe.RunAsClient(() => action()));
     }

@@ -95,50 +95,65 @@ internal static class WindowsStudioScan
     }
 
     /// <summary>
-    /// Reads the process table (Toolhelp), each process's creation time and session, the studio
-    /// images' versions, and the IPv4 and IPv6 loopback TCP listeners.
+    /// Reads the system process table, which gives every process's id, parent, session, creation
+    /// time and image name without opening it (LocalService cannot open another user's processes
+    /// unimpersonated); opens only the studio processes, for their version; and reads the IPv4 and
+    /// IPv6 loopback TCP listeners. A studio that cannot be opened stays in the scan without a
+    /// version.
     /// </summary>
     internal static StudioScan Scan()
     {
         long checkedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         List<StudioScanProcess> processes = [];
-        using (SafeFileHandle snapshot = CreateToolhelp32Snapshot(0x2, 0))
+        for (int length = 1 << 20; ; length *= 2)
         {
-            if (snapshot.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
-            ProcessEntry entry = new() { Size = (uint)Marshal.SizeOf<ProcessEntry>() };
-            for (bool more = Process32First(snapshot, ref entry); more; more = Process32Next(snapshot, ref entry))
+            IntPtr buffer = Marshal.AllocHGlobal(length);
+            try
             {
-                if (entry.ProcessId == 0 || !NativeProcesses.ProcessIdToSessionId(entry.ProcessId, out uint session)) continue;
-                // A process that cannot be opened has no creation id to bind it, so it is not a
-                // link in any studio's lineage.
-                SafeProcessHandle handle;
-                string creationId;
-                try
+                int status = NtQuerySystemInformation(SystemProcessInformationClass, buffer, length, out _);
+                // The table grew past the buffer: read it again into a larger one.
+                if (status == StatusInfoLengthMismatch) continue;
+                if (status < 0) throw new Win32Exception(RtlNtStatusToDosError(status));
+                for (IntPtr entry = buffer; ;)
                 {
-                    handle = NativeProcesses.Open(entry.ProcessId);
-                    creationId = NativeProcesses.CreationId(handle);
+                    SystemProcessInformation process = Marshal.PtrToStructure<SystemProcessInformation>(entry);
+                    uint pid = (uint)process.UniqueProcessId;
+                    if (pid != 0)
+                    {
+                        string image = Marshal.PtrToStringUni(process.ImageNameBuffer, process.ImageNameLength / 2);
+                        // The creation time is the same FILETIME that NativeProcesses.CreationId reads.
+                        string creationId = ((ulong)process.CreateTime).ToString();
+                        string? version = image.Equals(StudioImageName, StringComparison.OrdinalIgnoreCase) ? ReadVersion(pid, creationId) : null;
+                        processes.Add(new StudioScanProcess(pid, (uint)process.InheritedFromUniqueProcessId, creationId, (int)process.SessionId, image, version));
+                    }
+                    if (process.NextEntryOffset == 0) break;
+                    entry += (int)process.NextEntryOffset;
                 }
-                catch (Win32Exception)
-                {
-                    continue;
-                }
-                using (handle)
-                {
-                    string? version = entry.ExeFile.Equals(StudioImageName, StringComparison.OrdinalIgnoreCase) ? ReadVersion(handle) : null;
-                    processes.Add(new StudioScanProcess(entry.ProcessId, entry.ParentProcessId, creationId, (int)session, entry.ExeFile, version));
-                }
+                break;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
             }
         }
         List<StudioScanEndpoint> endpoints = [.. ReadListeners(2), .. ReadListeners(23)];
         return new StudioScan(checkedAt, processes, endpoints);
     }
 
-    private static string? ReadVersion(SafeProcessHandle handle)
+    /// <summary>
+    /// The file version of the process's image, or null when the process cannot be opened, is no
+    /// longer the generation that the table listed, or its image has no readable version.
+    /// </summary>
+    private static string? ReadVersion(uint processId, string creationId)
     {
-        FileVersionInfo info;
-        try { info = FileVersionInfo.GetVersionInfo(NativeProcesses.ImagePath(handle)); }
+        try
+        {
+            using SafeProcessHandle handle = NativeProcesses.Open(processId);
+            if (NativeProcesses.CreationId(handle) != creationId) return null;
+            FileVersionInfo info = FileVersionInfo.GetVersionInfo(NativeProcesses.ImagePath(handle));
+            return $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}";
+        }
         catch (Exception exception) when (exception is Win32Exception or FileNotFoundException) { return null; }
-        return $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}";
     }
 
     /// <summary>
@@ -185,29 +200,37 @@ internal static class WindowsStudioScan
     // The port is kept in network byte order in the low 16 bits.
     private static int Port(int value) => (ushort)IPAddress.NetworkToHostOrder((short)(value & 0xffff));
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct ProcessEntry
+    private const int SystemProcessInformationClass = 5;
+    private const int StatusInfoLengthMismatch = unchecked((int)0xC0000004);
+
+    // One entry of the SystemProcessInformation table, up to the session id; the three reserved
+    // LARGE_INTEGERs come before CreateTime.
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SystemProcessInformation
     {
-        public uint Size;
-        public uint Usage;
-        public uint ProcessId;
-        public IntPtr DefaultHeapId;
-        public uint ModuleId;
-        public uint Threads;
-        public uint ParentProcessId;
-        public int PriorityClassBase;
-        public uint Flags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string ExeFile;
+        public uint NextEntryOffset;
+        public uint NumberOfThreads;
+        public long Reserved1;
+        public long Reserved2;
+        public long Reserved3;
+        public long CreateTime;
+        public long UserTime;
+        public long KernelTime;
+        public ushort ImageNameLength;
+        public ushort ImageNameMaximumLength;
+        public IntPtr ImageNameBuffer;
+        public int BasePriority;
+        public IntPtr UniqueProcessId;
+        public IntPtr InheritedFromUniqueProcessId;
+        public uint HandleCount;
+        public uint SessionId;
     }
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern SafeFileHandle CreateToolhelp32Snapshot(uint flags, uint processId);
+    [DllImport("ntdll.dll")]
+    private static extern int NtQuerySystemInformation(int informationClass, IntPtr information, int length, out int returnLength);
 
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "Process32FirstW")]
-    private static extern bool Process32First(SafeFileHandle snapshot, ref ProcessEntry entry);
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "Process32NextW")]
-    private static extern bool Process32Next(SafeFileHandle snapshot, ref ProcessEntry entry);
+    [DllImport("ntdll.dll")]
+    private static extern int RtlNtStatusToDosError(int status);
 
     [DllImport("iphlpapi.dll")]
     private static extern int GetExtendedTcpTable(IntPtr table, ref int size, bool order, int family, int tableClass, int reserved);
