@@ -29,8 +29,12 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             /// </summary>
             [PreserveSig] int get_Enabled(out short value);
             [PreserveSig] int put_Enabled(short value);
-            [PreserveSig] int Run(nint parameters, out nint value);
-            [PreserveSig] int RunEx(nint parameters, int flags, int session, nint user, out nint value);
+            /// <summary>
+            /// The parameters are a VARIANT passed by value, which x64 and arm64 pass by reference;
+            /// null passes an empty one.
+            /// </summary>
+            [PreserveSig] int Run([MarshalAs(UnmanagedType.Struct)] object? parameters, out nint value);
+            [PreserveSig] int RunEx([MarshalAs(UnmanagedType.Struct)] object? parameters, int flags, int session, nint user, out nint value);
             [PreserveSig] int GetInstances(int flags, out nint value);
             [PreserveSig] int get_LastRunTime(out double value);
             [PreserveSig] int get_LastTaskResult(out int value);

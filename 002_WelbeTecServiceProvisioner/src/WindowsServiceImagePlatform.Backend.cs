@@ -1,4 +1,5 @@
 using System.Collections;
+using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -175,7 +176,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
                         Observe("image_task_resume");
                         if (session <= 0) throw Failure();
                         // TASK_RUN_USE_SESSION_ID (4) starts the task in the given session.
-                        RequireStopResult(((IRegisteredTaskStop)task).RunEx(0, 4, session, 0, out var instance));
+                        RequireStopResult(((IRegisteredTaskStop)task).RunEx(null, 4, session, 0, out var instance));
                         if (instance != 0) Marshal.Release(instance);
                         break;
                     default:
@@ -198,6 +199,103 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
 
         public string ResolveSid(string account) =>
             ((SecurityIdentifier)new NTAccount(account).Translate(typeof(SecurityIdentifier))).Value;
+
+        /// <summary>
+        /// Every task of the installation in the root folder, hidden ones too: the studio launch
+        /// and broker tasks, whose names all start with "WelbeTec.Studio.", each read as ReadTask
+        /// reads one (XML, security and instances). More than MaximumItems is a failure.
+        /// </summary>
+        public TaskState[] ReadRetirementTasks()
+        {
+            var states = new List<TaskState>();
+            WithFolder(folder =>
+            {
+                dynamic? tasks = null;
+                try
+                {
+                    // TASK_ENUM_HIDDEN (1) lists hidden tasks as well.
+                    tasks = folder.GetTasks(1);
+                    int count = (int)tasks.Count;
+                    // Task Scheduler collections are 1-based.
+                    for (int index = 1; index <= count; index++)
+                    {
+                        dynamic? task = null;
+                        try
+                        {
+                            task = tasks[index];
+                            string name = (string)task.Name;
+                            if (!name.StartsWith("WelbeTec.Studio.", StringComparison.Ordinal)) continue;
+                            if (states.Count == MaximumItems) throw Failure();
+                            states.Add(Snapshot(task, name));
+                        }
+                        finally
+                        {
+                            Release(task);
+                        }
+                    }
+                }
+                finally
+                {
+                    Release(tasks);
+                }
+            });
+            return [.. states];
+        }
+
+        /// <summary>
+        /// An owned retirement admits the installed image by where it stands, as the rest of the
+        /// owned tree, not by its signer: an ordinary file inside the product root that only
+        /// SYSTEM, Administrators or the service account own or may change.
+        /// </summary>
+        public void RequireOwnedImage() => MachineProvisioning.VerifyOwnedEntry(MachineProvisioning.Root, image, false);
+
+        /// <summary>
+        /// Disables the service's start while the admitted service process is stopped, so that
+        /// SCM cannot start it again: only while the start mode is still the original one (or
+        /// already fenced) and the service runs no process but the admitted one.
+        /// </summary>
+        public void FenceServiceStartMode(int mode, int admittedPid) =>
+            ChangeServiceStartMode(4, service => service.Configuration!.StartMode is var current && (current == mode || current == 4) &&
+                (service.Pid == 0 || service.Pid == admittedPid));
+
+        /// <summary>
+        /// Sets the service's start mode back to the one recorded before the quiescence.
+        /// </summary>
+        public void RestoreServiceStartMode(int mode) => ChangeServiceStartMode(mode, _ => true);
+
+        /// <summary>
+        /// Changes only the start mode of the registered service through SCM, when the service
+        /// as read first is admitted, and proves afterwards that nothing else changed.
+        /// </summary>
+        private void ChangeServiceStartMode(int mode, Func<ServiceState, bool> admit)
+        {
+            Observe("image_scm_open");
+            using var manager = new NativeServiceHandle(OpenSCManagerW(null, null, 1u));
+            if (manager.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
+            // SERVICE_QUERY_CONFIG (1), SERVICE_CHANGE_CONFIG (2) and SERVICE_QUERY_STATUS (4).
+            using var service = new NativeServiceHandle(OpenServiceW(manager, "WelbeTecService", 7u));
+            if (service.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
+            var before = ReadService(service);
+            if (before.Configuration is not { } configuration || !admit(before)) throw Failure();
+            if (configuration.StartMode != mode &&
+                !ChangeServiceConfigW(service, ServiceNoChange, (uint)mode, ServiceNoChange, null, null, IntPtr.Zero, null, null, null, null))
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
+            RequireStartOnlyChange(configuration, ReadService(service).Configuration ?? throw Failure(), mode);
+        }
+
+        /// <summary>
+        /// Terminates an owner through the handle its capture opened with the right to terminate,
+        /// so a reused process id is never hit. An owner that has exited meanwhile is done.
+        /// </summary>
+        public void Terminate(Owner owner)
+        {
+            if (!owner.CanTerminate || owner.Lease is not SafeProcessHandle handle) throw Failure();
+            if (TerminateProcess(handle, 1)) return;
+            var error = Marshal.GetLastWin32Error();
+            if (!HasExited(handle)) throw new Win32Exception(error);
+        }
 
         public void Dispose()
         {
@@ -269,6 +367,15 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool QueryServiceConfigW(NativeServiceHandle service, IntPtr buffer, uint bufferSize, out uint bytesNeeded);
+
+        private const uint ServiceNoChange = 0xFFFFFFFF;
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool ChangeServiceConfigW(NativeServiceHandle service, uint serviceType, uint startType, uint errorControl,
+            string? binaryPathName, string? loadOrderGroup, IntPtr tagId, string? dependencies, string? serviceStartName, string? password, string? displayName);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool TerminateProcess(SafeProcessHandle process, uint exitCode);
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool QueryServiceStatusEx(NativeServiceHandle service, int infoLevel, out ServiceStatus status, int bufferSize, out int bytesNeeded);

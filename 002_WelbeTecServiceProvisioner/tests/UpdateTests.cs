@@ -119,4 +119,15 @@ public sealed class UpdateTests : IDisposable
         Assert.Null(store.Load());
         Assert.Single(deleted);
     }
+
+    [Fact]
+    public void FencingAndRestoringTheServiceMayChangeOnlyItsStartMode()
+    {
+        var before = new WindowsServiceImagePlatform.ServiceConfiguration(0x10, 2, 1, @"C:\ProgramData\WelbeTec\Service\service\WelbeTec.Service.exe",
+            @"NT AUTHORITY\LocalService", "", 0, "", "WelbeTec Service");
+        WindowsServiceImagePlatform.RequireStartOnlyChange(before, before with { StartMode = 4 }, 4);
+        Assert.Throws<ProvisioningException>(() => WindowsServiceImagePlatform.RequireStartOnlyChange(before, before with { StartMode = 4, Binary = @"C:\other.exe" }, 4));
+        Assert.Throws<ProvisioningException>(() => WindowsServiceImagePlatform.RequireStartOnlyChange(before, before with { StartMode = 3 }, 4));
+        Assert.Throws<ProvisioningException>(() => WindowsServiceImagePlatform.RequireStartOnlyChange(before, before with { StartMode = 1 }, 1));
+    }
 }
