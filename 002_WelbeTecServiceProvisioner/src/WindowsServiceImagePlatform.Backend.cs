@@ -255,7 +255,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
         /// already fenced) and the service runs no process but the admitted one.
         /// </summary>
         public void FenceServiceStartMode(int mode, int admittedPid) =>
-            ChangeServiceStartMode(4, service => service.Configuration!.StartMode is var current && (current == mode || current == 4) &&
+            ChangeServiceStartMode(4, service => (service.Configuration!.StartMode == mode || service.Configuration.StartMode == 4) &&
                 (service.Pid == 0 || service.Pid == admittedPid));
 
         /// <summary>
