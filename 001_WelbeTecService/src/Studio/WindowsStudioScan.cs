@@ -120,7 +120,8 @@ internal static class WindowsStudioScan
                     uint pid = (uint)process.UniqueProcessId;
                     if (pid != 0)
                     {
-                        string image = Marshal.PtrToStringUni(process.ImageNameBuffer, process.ImageNameLength / 2);
+                        // An entry without a name buffer (such as a pico process) is read as nameless.
+                        string image = process.ImageNameBuffer == IntPtr.Zero ? "" : Marshal.PtrToStringUni(process.ImageNameBuffer, process.ImageNameLength / 2);
                         // The creation time is the same FILETIME that NativeProcesses.CreationId reads.
                         string creationId = ((ulong)process.CreateTime).ToString();
                         string? version = image.Equals(StudioImageName, StringComparison.OrdinalIgnoreCase) ? ReadVersion(pid, creationId) : null;
