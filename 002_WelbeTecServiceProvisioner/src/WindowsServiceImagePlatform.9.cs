@@ -30,7 +30,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
 				throw Failure();
 			}
 
-			if ((string)task.Path != $"\\{definition.Name}" || !(bool)task.Enabled)
+			if ((string)task.Path != $"\\{definition.Name}" || (bool)task.Enabled)
 			{
 				throw Failure();
 			}

@@ -259,15 +259,16 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
                 (service.Pid == 0 || service.Pid == admittedPid));
 
         /// <summary>
-        /// Sets the service's start mode back to the one recorded before the quiescence.
+        /// Sets the service's start mode back to the one recorded before the quiescence while the
+        /// service still holds the fence's mode 4, so a start mode set since by the operation stays.
         /// </summary>
-        public void RestoreServiceStartMode(int mode) => ChangeServiceStartMode(mode, _ => true);
+        public void RestoreServiceStartMode(int mode) => ChangeServiceStartMode(mode, _ => true, fencedOnly: true);
 
         /// <summary>
         /// Changes only the start mode of the registered service through SCM, when the service
         /// as read first is admitted, and proves afterwards that nothing else changed.
         /// </summary>
-        private void ChangeServiceStartMode(int mode, Func<ServiceState, bool> admit)
+        private void ChangeServiceStartMode(int mode, Func<ServiceState, bool> admit, bool fencedOnly = false)
         {
             Observe("image_scm_open");
             using var manager = new NativeServiceHandle(OpenSCManagerW(null, null, 1u));
@@ -277,6 +278,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             if (service.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
             var before = ReadService(service);
             if (before.Configuration is not { } configuration || !admit(before)) throw Failure();
+            if (fencedOnly && configuration.StartMode != 4) return;
             if (configuration.StartMode != mode &&
                 !ChangeServiceConfigW(service, ServiceNoChange, (uint)mode, ServiceNoChange, null, null, IntPtr.Zero, null, null, null, null))
             {
