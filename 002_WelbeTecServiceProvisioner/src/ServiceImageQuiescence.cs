@@ -65,8 +65,9 @@ internal sealed partial class ServiceImageQuiescence
         foreach(var task in checkpoint.Tasks){Observe("image_task_fence");platform.Fence(task);}
         await ReleaseImageAsync(token);
         // Phase advances to quiesced only after the image is released; a failure before this
-        // leaves the phase at prepared, and CompleteRemoval then refuses.
-        checkpoint=checkpoint with{Phase="quiesced"};
+        // leaves the phase at prepared, and CompleteRemoval then refuses. An interrupted restore
+        // keeps its phase, so it is finished by Restore rather than removed.
+        checkpoint=checkpoint with{Phase=checkpoint.Phase=="restoring"?"restoring":"quiesced"};
         Observe("image_checkpoint_write");store.Save(checkpoint);
     }
     /// <summary>

@@ -140,12 +140,6 @@ internal static class ServiceLifecycleEngine {
             SaveJournal(journalStore, journal, diagnostics);
             diagnostics.Begin("commit_service");
             await platform.CommitServiceAsync(cancellationToken).ConfigureAwait(false);
-            // The committed journal is written before the clear. If clearing fails, recovery finds
-            // a committed phase and rolls forward.
-            SaveJournal(journalStore, Advance(journal, "committed", nowMs()), diagnostics);
-            ClearJournal(journalStore, diagnostics);
-            return new ServiceLifecycleOutcome("update", "complete", "committed", targetVersion,
-                0, null);
         } catch (OperationCanceledException exception) {
             diagnostics.Capture(exception);
             // CancellationToken.None is used so that the cancellation which stopped the update
@@ -163,6 +157,13 @@ internal static class ServiceLifecycleEngine {
             return await RollbackAsync(journal, "replacement_failed", platform, journalStore,
                 nowMs, cancellationToken, diagnostics).ConfigureAwait(false);
         }
+        // The committed journal is written before the clear, and neither write rolls back the
+        // committed update. If either fails, recovery finds a health_verified or committed phase
+        // and rolls forward.
+        SaveJournal(journalStore, Advance(journal, "committed", nowMs()), diagnostics);
+        ClearJournal(journalStore, diagnostics);
+        return new ServiceLifecycleOutcome("update", "complete", "committed", targetVersion,
+            0, null);
     }
     internal static async Task<ServiceLifecycleOutcome> RecoverAsync(IServiceLifecyclePlatform platform,
         IServiceLifecycleJournalStore journalStore, Func<long> nowMs, CancellationToken cancellationToken = default,
@@ -187,6 +188,7 @@ internal static class ServiceLifecycleEngine {
         // recovery stops at the limit check.
         var recovering = journal with { RecoveryAttempts = journal.RecoveryAttempts + 1, UpdatedAtMs = nowMs() };
         SaveJournal(journalStore, recovering, diagnostics);
+        var committed = false;
         try {
             // Health was already verified against the target here, so recovery moves forward to
             // commit instead of restoring the old version.
@@ -197,6 +199,9 @@ internal static class ServiceLifecycleEngine {
                 await platform.VerifyHealthAsync(recovering.TargetVersion!, cancellationToken).ConfigureAwait(false);
                 diagnostics.Begin("commit_service");
                 await platform.CommitServiceAsync(cancellationToken).ConfigureAwait(false);
+                // A committed update whose journal cannot be cleared is not marked failed, so the
+                // next recovery rolls forward again rather than back.
+                committed = true;
                 ClearJournal(journalStore, diagnostics);
                 return new ServiceLifecycleOutcome("recover", "complete", "recovered",
                     recovering.TargetVersion, recovering.RecoveryAttempts, null);
@@ -218,7 +223,7 @@ internal static class ServiceLifecycleEngine {
             ClearJournal(journalStore, diagnostics);
             return new ServiceLifecycleOutcome("recover", "rolled_back", "rolled_back",
                 recovering.SourceVersion, recovering.RecoveryAttempts, null);
-        } catch (Exception exception) when (exception is not OutOfMemoryException) {
+        } catch (Exception exception) when (exception is not OutOfMemoryException && !committed) {
             diagnostics.Capture(exception);
             // Failing on the last allowed attempt gives recovery_exhausted, which is raised as not
             // retryable. Earlier failures give rollback_failed, which stays retryable.

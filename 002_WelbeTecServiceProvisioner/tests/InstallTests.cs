@@ -63,6 +63,12 @@ public sealed class InstallTests : IDisposable
         recovery.Restore();
         Assert.Contains("resume:2", resumed.Calls);
         Assert.Null(store.Load());
+
+        // A rerun after an interrupted restore quiesces again but keeps the restoring phase, so
+        // removal refuses it and Restore finishes it.
+        store.Save(saved with { Phase = "restoring" });
+        await new ServiceImageQuiescence(new RecordingImagePlatform(), store, Guid.NewGuid()).BeginAsync();
+        Assert.Equal("restoring", store.Load()!.Phase);
     }
 
     [Fact]

@@ -94,6 +94,23 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(("recovered", "1.1.0"), (forward.Phase, forward.ServiceVersion));
         Assert.Equal(["verify:1.1.0", "commit"], platform.Steps);
         Assert.Null(store.Load());
+
+        // A committed update whose journal cannot be cleared is rolled back neither by the update
+        // nor by the recovery that follows.
+        var unclearable = new UnclearableJournalStore(store);
+        platform = new RecordingLifecycle();
+        await Assert.ThrowsAsync<ProvisioningException>(() => ServiceLifecycleEngine.UpdateAsync("1.0.0", "1.1.0", 3, platform, unclearable, () => 4000));
+        Assert.Equal("committed", store.Load()!.Phase);
+        await Assert.ThrowsAsync<ProvisioningException>(() => ServiceLifecycleEngine.RecoverAsync(platform, unclearable, () => 5000));
+        Assert.Equal("committed", store.Load()!.Phase);
+        Assert.DoesNotContain("restore", platform.Steps);
+    }
+
+    private sealed class UnclearableJournalStore(IServiceLifecycleJournalStore inner) : IServiceLifecycleJournalStore
+    {
+        public ServiceLifecycleJournal? Load() => inner.Load();
+        public void Save(ServiceLifecycleJournal journal) => inner.Save(journal);
+        public void Clear() => throw new ProvisioningException("lifecycle_journal_write_failed", true);
     }
 
     [Fact]
