@@ -258,11 +258,13 @@ internal sealed class ServiceHttpService(
     private bool IsAcceptedHost(string? host) => host is not null && listenerConfiguration.AcceptedHosts.Contains(host.Trim(), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Closing here wakes the pending accept so ExecuteAsync can leave its loop.
+    /// The stopping token is cancelled first, so the pending accept that closing here wakes ends
+    /// as a shutdown and ExecuteAsync leaves its loop.
     /// </summary>
     public override Task StopAsync(CancellationToken cancellationToken)
     {
+        var stopping = base.StopAsync(cancellationToken);
         _listener?.Close();
-        return base.StopAsync(cancellationToken);
+        return stopping;
     }
 }

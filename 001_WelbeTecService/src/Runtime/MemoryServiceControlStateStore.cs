@@ -9,7 +9,7 @@ namespace WelbeTec.Service.Runtime;
 internal sealed class MemoryServiceControlStateStore : IServiceControlStateStore
 {
     private readonly object _gate = new();
-    private readonly Dictionary<string, DateTimeOffset> _nonces = new(StringComparer.Ordinal);
+    private readonly Dictionary<(string CredentialId, string Nonce), DateTimeOffset> _nonces = [];
     private long _epoch;
 
     public long NextOwnerEpoch()
@@ -25,9 +25,8 @@ internal sealed class MemoryServiceControlStateStore : IServiceControlStateStore
             {
                 _nonces.Remove(entry);
             }
-            // Unlike the file store, the raw pair is the key; ":" can join different pairs into
-            // the same key.
-            var key = credentialId + ":" + nonce;
+            // Unlike the file store, the raw pair is the key.
+            var key = (credentialId, nonce);
             if (_nonces.ContainsKey(key)) return false;
             _nonces[key] = now.AddMilliseconds(60000);
             return true;
