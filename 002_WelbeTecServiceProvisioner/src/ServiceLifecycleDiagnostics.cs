@@ -161,7 +161,7 @@ internal sealed class ServiceLifecycleDiagnosticContext
         this.store = store; this.nowMs = nowMs; this.phase = phase; this.attempt = attempt;
         // A stored report that fails validation, cannot be read, or belongs to a different
         // operation is discarded and a fresh report is started. Only OutOfMemoryException escapes.
-        ServiceLifecycleDiagnosticReport? loaded = null; try
+        ServiceLifecycleDiagnosticReport? loaded; try
         {
             loaded = store?.Load(operationId); if (loaded is not null)
             {

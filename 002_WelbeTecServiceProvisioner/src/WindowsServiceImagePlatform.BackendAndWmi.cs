@@ -168,7 +168,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
                     // EnumerationStep records whether a failure came from advancing the enumerator
                     // or from reading Current. Caller code can read it after an exception.
                     EnumerationStep = ImageWmiEnumerationStep.Advance;
-                    if (enumerator.MoveNext() is false)
+                    if (!enumerator.MoveNext())
                         break;
                     EnumerationStep = ImageWmiEnumerationStep.Current;
                     object value = enumerator.Current;

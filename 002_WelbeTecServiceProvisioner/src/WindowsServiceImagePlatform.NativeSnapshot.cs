@@ -17,17 +17,17 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             if ((string)task.Name != expectedName || (string)task.Path != "\\" + expectedName) {
                 throw Failure();
             }
-            var sddl = (string)task.Xml;
-            var settings = (string)task.GetSecurityDescriptor(0x7);
+            var xml = (string)task.Xml;
+            var sddl = (string)task.GetSecurityDescriptor(0x7);
             // Caps on the definition and descriptor length bound the work done before parsing.
-            if (sddl.Length > 32768 || settings.Length > 4096) {
+            if (xml.Length > 32768 || sddl.Length > 4096) {
                 throw Failure();
             }
             // In OwnedRetirement mode the descriptor goes through ParseRetirementAcl, which also
             // admits an 8-entry ACL; other modes accept only 4 or 5 entries.
             var acl = authority == ImageAuthority.OwnedRetirement
-                ? ParseRetirementAcl(settings)
-                : ParseAcl(settings);
+                ? ParseRetirementAcl(sddl)
+                : ParseAcl(sddl);
             bool enabled = (bool)task.Enabled;
             if (authority == ImageAuthority.OwnedRetirement) {
                 RequireRetirementEnabledState(acl, enabled);
@@ -65,11 +65,11 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             // Re-reads the definition, descriptor and enabled flag after the instances are listed;
             // any difference means the task changed mid-read, so the snapshot is rejected instead
             // of mixing two states.
-            if ((string)task.Xml != sddl || (string)task.GetSecurityDescriptor(0x7) != settings ||
+            if ((string)task.Xml != xml || (string)task.GetSecurityDescriptor(0x7) != sddl ||
                 (bool)task.Enabled != enabled) {
                 throw Failure();
             }
-            return new TaskState(expectedName, sddl, acl, enabled, identities.ToArray(), settings);
+            return new TaskState(expectedName, xml, acl, enabled, identities.ToArray(), sddl);
         }
 
         internal static Acl ParseAcl(string sddl) {

@@ -97,7 +97,7 @@ internal sealed partial class WindowsServiceImagePlatform : IServiceImagePlatfor
             triggers?.Remove();
             root.Add(new XElement(ns + "Triggers", new XElement(ns + "LogonTrigger",
                 new XElement(ns + "UserId", reference.UserSid))));
-            // Both null-forgiving uses here are covered by the checks at line 71: settings has a
+            // Both null-forgiving uses here are covered by the checks above: settings has a
             // MultipleInstancesPolicy, and the single action has a Command.
             settings!.Element(ns + "MultipleInstancesPolicy")!.Value = "Parallel";
             action.Element(ns + "Command")!.Value = image;

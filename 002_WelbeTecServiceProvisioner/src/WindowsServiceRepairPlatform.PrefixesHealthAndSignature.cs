@@ -32,17 +32,16 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         {
             return false;
         }
-        string scope;
-        int length;
         // The scope must be 1 to 10 ASCII digits that fit a uint and are non-zero. The digit check
         // runs before uint.TryParse so that signs, spaces and culture-specific digits are refused.
-        if ((length = (scope = literal.Substring(separatorIndex + 1, literal.Length - separatorIndex - 1)).Length) <= 0 || length > 10 || !scope.All((char character) => character >= '0' && character <= '9') || !uint.TryParse(scope, out uint scopeId) || scopeId == 0)
+        string scope = literal.Substring(separatorIndex + 1);
+        if (scope.Length is <= 0 or > 10 || !scope.All(character => character >= '0' && character <= '9') || !uint.TryParse(scope, out uint scopeId) || scopeId == 0)
         {
             return false;
         }
         // A scope that starts with "25" and has more digits, such as "253", is classed as
         // unambiguous. "25" by itself, or "7", is classed as ambiguous.
-        syntax = ((scope.StartsWith("25", StringComparison.Ordinal) && scope.Length > 2) ? HttpSysIpv6ScopeSyntax.NumericUnambiguous : HttpSysIpv6ScopeSyntax.NumericAmbiguous);
+        syntax = scope.StartsWith("25", StringComparison.Ordinal) && scope.Length > 2 ? HttpSysIpv6ScopeSyntax.NumericUnambiguous : HttpSysIpv6ScopeSyntax.NumericAmbiguous;
         return true;
     }
 
@@ -51,9 +50,9 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         port = 0;
         // Accepts only a bare ":port". Any further ':' means a binding follows, and
         // TrySplitHttpSysPortAndBinding handles that form.
-        if (suffix.StartsWith(":", StringComparison.Ordinal) && !suffix.Substring(1, suffix.Length - 1).Contains(':'))
+        if (suffix.StartsWith(":", StringComparison.Ordinal) && !suffix.Substring(1).Contains(':'))
         {
-            return TryParseHttpSysPort(suffix.Substring(1, suffix.Length - 1), out port);
+            return TryParseHttpSysPort(suffix.Substring(1), out port);
         }
         return false;
     }
@@ -73,7 +72,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         {
             return false;
         }
-        binding = suffix.Substring(separatorIndex + 1, suffix.Length - separatorIndex - 1);
+        binding = suffix.Substring(separatorIndex + 1);
         // A trailing ':' with nothing after it leaves the binding empty, so the split fails.
         return binding.Length > 0;
     }
@@ -81,11 +80,10 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
     private static bool TryParseHttpSysPort(string rawPort, out int port)
     {
         port = 0;
-        int length;
         // The length and ASCII-digit checks run before int.TryParse so that "+80", " 80" and
         // non-ASCII digits are rejected. Five digits can still reach 99999, so the range is
         // checked next.
-        if ((length = rawPort.Length) > 0 && length <= 5 && rawPort.All((char character) => character >= '0' && character <= '9') && int.TryParse(rawPort, out port))
+        if (rawPort.Length is > 0 and <= 5 && rawPort.All(character => character >= '0' && character <= '9') && int.TryParse(rawPort, out port))
         {
             if (port > 0)
             {
@@ -106,7 +104,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             {
                 // A host is either "+" or "*", or a non-empty run of ASCII letters, digits, '-',
                 // '.' and '_'.
-                return host.All((char character) => character >= '0' && character <= '9' || character >= 'A' && character <= 'Z' || character >= 'a' && character <= 'z' || character == '-' || character == '.' || character == '_');
+                return host.All(character => character >= '0' && character <= '9' || character >= 'A' && character <= 'Z' || character >= 'a' && character <= 'z' || character == '-' || character == '.' || character == '_');
             }
             return false;
         }
@@ -118,11 +116,11 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         string candidate = binding;
         if (binding.StartsWith("[", StringComparison.Ordinal) && binding.EndsWith("]", StringComparison.Ordinal) && binding.Length > 2)
         {
-            string literal;
+            string literal = binding.Substring(1, binding.Length - 2);
             // A bracketed binding with a non-zero numeric scope, such as "[fe80::1%3]", passes
             // without going through IPAddress.TryParse. Otherwise the brackets are removed and the
             // inner text is parsed.
-            if (TryClassifyNumericIpv6ScopeIdentifier(literal = binding.Substring(1, binding.Length - 1 - 1), out var _))
+            if (TryClassifyNumericIpv6ScopeIdentifier(literal, out _))
             {
                 return true;
             }
@@ -130,9 +128,8 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         }
         if (IPAddress.TryParse(candidate, out var address))
         {
-            AddressFamily addressFamily;
             // Only IPv4 and IPv6 addresses count as bindings.
-            if ((addressFamily = address.AddressFamily) == AddressFamily.InterNetwork || addressFamily == AddressFamily.InterNetworkV6)
+            if (address.AddressFamily == AddressFamily.InterNetwork || address.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 return true;
             }
@@ -155,8 +152,8 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         {
             return false;
         }
-        string scheme;
-        if (!(scheme = prefix.Substring(0, schemeSeparator)).Equals("http", StringComparison.OrdinalIgnoreCase) && !scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
+        string scheme = prefix.Substring(0, schemeSeparator);
+        if (!scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && !scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -180,7 +177,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             int closingBracket = authority.IndexOf(']');
             // Only hex digits and ':' are allowed between the brackets. A scoped or embedded-IPv4
             // literal therefore fails here unless the extended form above already accepted it.
-            if (closingBracket <= 1 || !authority.Substring(1, closingBracket - 1).All((char character) => ((character == ':' || (character >= '0' && character <= '9')) || (character >= 'A' && character <= 'F')) || (character >= 'a' && character <= 'f')))
+            if (closingBracket <= 1 || !authority.Substring(1, closingBracket - 1).All(character => character == ':' || (character >= '0' && character <= '9') || (character >= 'A' && character <= 'F') || (character >= 'a' && character <= 'f')))
             {
                 return false;
             }
@@ -192,20 +189,20 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
                 {
                     return false;
                 }
-                rawPort = authority.Substring(closingBracket + 2, authority.Length - closingBracket - 2);
+                rawPort = authority.Substring(closingBracket + 2);
             }
         }
         else
         {
             int portSeparator = authority.LastIndexOf(':');
-            host = ((portSeparator >= 0) ? authority.Substring(0, portSeparator) : authority);
+            host = portSeparator >= 0 ? authority.Substring(0, portSeparator) : authority;
             if (portSeparator >= 0)
             {
-                rawPort = authority.Substring(portSeparator + 1, authority.Length - portSeparator - 1);
+                rawPort = authority.Substring(portSeparator + 1);
             }
             // A host containing ':' at this point means an unbracketed IPv6 literal or extra
             // colons, so it is rejected.
-            if (host.Contains(':') || (host.Length > 0 && !host.Equals("+", StringComparison.Ordinal) && !host.Equals("*", StringComparison.Ordinal) && !host.All((char character) => (character >= '0' && character <= '9') || (character >= 'A' && character <= 'Z') || (character >= 'a' && character <= 'z') || character == '-' || character == '.' || character == '_')))
+            if (host.Contains(':') || (host.Length > 0 && !host.Equals("+", StringComparison.Ordinal) && !host.Equals("*", StringComparison.Ordinal) && !host.All(character => (character >= '0' && character <= '9') || (character >= 'A' && character <= 'Z') || (character >= 'a' && character <= 'z') || character == '-' || character == '.' || character == '_')))
             {
                 return false;
             }
@@ -217,12 +214,11 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         if (rawPort == null)
         {
             // With no explicit port, the scheme default applies: 80 for http and 443 for https.
-            port = (scheme.Equals("http", StringComparison.OrdinalIgnoreCase) ? 80 : 443);
+            port = scheme.Equals("http", StringComparison.OrdinalIgnoreCase) ? 80 : 443;
             return true;
         }
-        int length;
         // Uses the same digit-only, 1 to 65535 rule as TryParseHttpSysPort.
-        if ((length = rawPort.Length) > 0 && length <= 5 && rawPort.All((char character) => character >= '0' && character <= '9') && int.TryParse(rawPort, out port))
+        if (rawPort.Length is > 0 and <= 5 && rawPort.All(character => character >= '0' && character <= '9') && int.TryParse(rawPort, out port))
         {
             if (port > 0)
             {
@@ -246,7 +242,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             string literal = authority.Substring(1, closingBracket - 1);
             // A bracketed host must be a plain, unscoped IPv6 literal that is not IPv4-mapped,
             // followed by ":port:binding". For example, "[::1]:80:[::1]" yields port 80.
-            if (literal.All((char character) => ((character == ':' || (character >= '0' && character <= '9')) || (character >= 'A' && character <= 'F')) || (character >= 'a' && character <= 'f')) && IPAddress.TryParse(literal, out var address) && address.AddressFamily == AddressFamily.InterNetworkV6 && !address.IsIPv4MappedToIPv6 && TrySplitHttpSysPortAndBinding(authority.Substring(closingBracket + 1, authority.Length - closingBracket - 1), out port, out var binding) && IsValidStrictExtendedHttpSysBinding(binding))
+            if (literal.All(character => character == ':' || (character >= '0' && character <= '9') || (character >= 'A' && character <= 'F') || (character >= 'a' && character <= 'f')) && IPAddress.TryParse(literal, out var address) && address.AddressFamily == AddressFamily.InterNetworkV6 && !address.IsIPv4MappedToIPv6 && TrySplitHttpSysPortAndBinding(authority.Substring(closingBracket + 1), out port, out var binding) && IsValidStrictExtendedHttpSysBinding(binding))
             {
                 return true;
             }
@@ -266,20 +262,19 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             return false;
         }
         string host = authority.Substring(0, hostSeparator);
-        if (!host.Equals("+", StringComparison.Ordinal) && !host.Equals("*", StringComparison.Ordinal) && !host.All((char character) => (character >= '0' && character <= '9') || (character >= 'A' && character <= 'Z') || (character >= 'a' && character <= 'z') || character == '-' || character == '.' || character == '_'))
+        if (!host.Equals("+", StringComparison.Ordinal) && !host.Equals("*", StringComparison.Ordinal) && !host.All(character => (character >= '0' && character <= '9') || (character >= 'A' && character <= 'Z') || (character >= 'a' && character <= 'z') || character == '-' || character == '.' || character == '_'))
         {
             return false;
         }
         string rawPort = authority.Substring(hostSeparator + 1, bindingSeparator - hostSeparator - 1);
-        int length;
-        if ((length = rawPort.Length) <= 0 || length > 5 || !rawPort.All((char character) => character >= '0' && character <= '9') || !int.TryParse(rawPort, out port) || port <= 0 || port > 65535)
+        if (rawPort.Length is <= 0 or > 5 || !rawPort.All(character => character >= '0' && character <= '9') || !int.TryParse(rawPort, out port) || port <= 0 || port > 65535)
         {
             port = 0;
             return false;
         }
         // The binding is everything after the second colon and must be a strict IPv4 or bracketed
         // IPv6 literal.
-        if (!IsValidStrictExtendedHttpSysBinding(authority.Substring(bindingSeparator + 1, authority.Length - bindingSeparator - 1)))
+        if (!IsValidStrictExtendedHttpSysBinding(authority.Substring(bindingSeparator + 1)))
         {
             port = 0;
             return false;
@@ -292,8 +287,8 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         string[] octets = binding.Split('.');
         if (binding.StartsWith("[", StringComparison.Ordinal))
         {
-            string literal = ((binding.Length <= 2) ? string.Empty : binding.Substring(1, binding.Length - 1 - 1));
-            if (binding.EndsWith("]", StringComparison.Ordinal) && binding.Length > 2 && literal.All((char character) => (character == ':' || character == '.' || (character >= '0' && character <= '9') || (character >= 'A' && character <= 'F')) || (character >= 'a' && character <= 'f')) && IPAddress.TryParse(literal, out var address))
+            string literal = binding.Length <= 2 ? string.Empty : binding.Substring(1, binding.Length - 2);
+            if (binding.EndsWith("]", StringComparison.Ordinal) && binding.Length > 2 && literal.All(character => (character == ':' || character == '.' || (character >= '0' && character <= '9') || (character >= 'A' && character <= 'F')) || (character >= 'a' && character <= 'f')) && IPAddress.TryParse(literal, out var address))
             {
                 return address.AddressFamily == AddressFamily.InterNetworkV6;
             }
@@ -302,25 +297,16 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         // IPv4 must be exactly four dot-separated groups of 1 to 3 digits, each fitting in a byte.
         // This rules out forms IPAddress.TryParse would otherwise accept, such as "127.1" and
         // "0x7f.0.0.1".
-        if (!binding.Contains(':') && octets.Length == 4 && octets.All(delegate (string octet)
+        if (!binding.Contains(':') && octets.Length == 4 && octets.All(octet => octet.Length is > 0 and <= 3 && octet.All(character => character >= '0' && character <= '9') && byte.TryParse(octet, out _)) && IPAddress.TryParse(binding, out var ipv4Address))
         {
-            int length;
-            if ((length = octet.Length) > 0 && length <= 3)
-            {
-                return octet.All((char character) => character >= '0' && character <= '9') && byte.TryParse(octet, out _);
-            }
-            return false;
-        }) && IPAddress.TryParse(binding, out var address2))
-        {
-            return address2.AddressFamily == AddressFamily.InterNetwork;
+            return ipv4Address.AddressFamily == AddressFamily.InterNetwork;
         }
         return false;
     }
 
     private static bool IsExpectedLoopbackPrefix(string prefix)
     {
-        AddressFamily family;
-        return TryGetExpectedLoopbackPrefixFamily(prefix, out family);
+        return TryGetExpectedLoopbackPrefixFamily(prefix, out _);
     }
 
     private static bool TryGetExpectedLoopbackPrefixFamily(string prefix, out AddressFamily family)
@@ -350,9 +336,9 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
     {
         // Exactly two prefixes are required: one IPv4 loopback form and one IPv6 loopback form.
         // Two IPv4 variants fail even though both are expected strings.
-        if (prefixes.Count == 2 && prefixes.Count((string prefix) => TryGetExpectedLoopbackPrefixFamily(prefix, out var family) && family == AddressFamily.InterNetwork) == 1)
+        if (prefixes.Count == 2 && prefixes.Count(prefix => TryGetExpectedLoopbackPrefixFamily(prefix, out var family) && family == AddressFamily.InterNetwork) == 1)
         {
-            return prefixes.Count((string prefix) => TryGetExpectedLoopbackPrefixFamily(prefix, out var family) && family == AddressFamily.InterNetworkV6) == 1;
+            return prefixes.Count(prefix => TryGetExpectedLoopbackPrefixFamily(prefix, out var family) && family == AddressFamily.InterNetworkV6) == 1;
         }
         return false;
     }
@@ -373,9 +359,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         // Both endpoints are probed at the same time through one client, so the total wait is
         // bounded by a single 2-second timeout rather than two in a row.
         await Task.WhenAll(ipv4Task, ipv6Task);
-        ServiceEndpointHealthEvidence ipv4Evidence = await ipv4Task;
-        ServiceEndpointHealthEvidence ipv6Evidence = await ipv6Task;
-        return CombineHealthEvidence(ipv4Evidence, ipv6Evidence);
+        return CombineHealthEvidence(await ipv4Task, await ipv6Task);
     }
 
     internal static HealthEvidence CombineHealthEvidence(ServiceEndpointHealthEvidence ipv4, ServiceEndpointHealthEvidence ipv6)
@@ -422,22 +406,21 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             JsonElement rootElement = document.RootElement;
             // GetString throws if the property is not a JSON string. The catch below then turns
             // that into Unowned.
-            string ownerState = (rootElement.TryGetProperty("routeState", out var ownerStateElement) ? (ownerStateElement.GetString() ?? "unknown") : "unknown");
-            string reportedForwardingState = (rootElement.TryGetProperty("forwardingState", out var forwardingStateElement) ? (forwardingStateElement.GetString() ?? "degraded") : "degraded");
-            string serviceVersion = (rootElement.TryGetProperty("serviceVersion", out var serviceVersionElement) ? NormalizeVersion(serviceVersionElement.GetString()) : null);
-            int? protocolVersion = ((rootElement.TryGetProperty("protocolVersion", out var protocolVersionElement) && protocolVersionElement.TryGetInt32(out var protocolVersionValue)) ? new int?(protocolVersionValue) : ((int?)null));
+            string ownerState = rootElement.TryGetProperty("routeState", out var ownerStateElement) ? ownerStateElement.GetString() ?? "unknown" : "unknown";
+            string reportedForwardingState = rootElement.TryGetProperty("forwardingState", out var forwardingStateElement) ? forwardingStateElement.GetString() ?? "degraded" : "degraded";
+            string serviceVersion = rootElement.TryGetProperty("serviceVersion", out var serviceVersionElement) ? NormalizeVersion(serviceVersionElement.GetString()) : null;
+            int? protocolVersion = rootElement.TryGetProperty("protocolVersion", out var protocolVersionElement) && protocolVersionElement.TryGetInt32(out var protocolVersionValue) ? protocolVersionValue : null;
             bool serviceMatches = rootElement.TryGetProperty("product", out var serviceElement) && string.Equals(serviceElement.GetString(), ServiceName, StringComparison.Ordinal);
-            bool listenersMatch = rootElement.TryGetProperty("reportedListeners", out var listenersElement) && listenersElement.ValueKind == JsonValueKind.Array && HasExactReportedListeners(from listener in listenersElement.EnumerateArray()
-                                                                                                                                                                              select (listener.ValueKind != JsonValueKind.String) ? null : listener.GetString());
+            bool listenersMatch = rootElement.TryGetProperty("reportedListeners", out var listenersElement) && listenersElement.ValueKind == JsonValueKind.Array && HasExactReportedListeners(from listener in listenersElement.EnumerateArray() select listener.ValueKind != JsonValueKind.String ? null : listener.GetString());
             // Unrecognised lease values become "unknown", and an endpoint with lease "unknown" is
             // never reported as owned.
-            string leaseState = ((ownerState == "active" || ownerState == "none" || ownerState == "expired") ? ownerState : "unknown");
+            string leaseState = ownerState == "active" || ownerState == "none" || ownerState == "expired" ? ownerState : "unknown";
             // Unrecognised forwarding values are treated as "degraded"; "pending" (a lease that has
             // forwarded nothing yet) is kept.
-            string forwardingState = ((reportedForwardingState == "healthy" || reportedForwardingState == "pending" || reportedForwardingState == "degraded" || reportedForwardingState == "unavailable") ? reportedForwardingState : "degraded");
+            string forwardingState = reportedForwardingState == "healthy" || reportedForwardingState == "pending" || reportedForwardingState == "degraded" || reportedForwardingState == "unavailable" ? reportedForwardingState : "degraded";
             return new ServiceEndpointHealthEvidence(serviceMatches && listenersMatch && serviceVersion != null && protocolVersion.HasValue && leaseState != "unknown", leaseState, forwardingState, serviceVersion, protocolVersion);
         }
-        catch (Exception ex) when (!(ex is OutOfMemoryException))
+        catch (Exception ex) when (ex is not OutOfMemoryException)
         {
         }
         return ServiceEndpointHealthEvidence.Unowned;
@@ -450,9 +433,9 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         string[] reported = listeners.Take(3).ToArray();
         // The service must report exactly its two loopback listeners, each once. Non-string
         // entries arrive as null and match neither.
-        if (reported.Length == 2 && reported.Count((string listener) => string.Equals(listener, "127.0.0.1:80", StringComparison.Ordinal)) == 1)
+        if (reported.Length == 2 && reported.Count(listener => string.Equals(listener, "127.0.0.1:80", StringComparison.Ordinal)) == 1)
         {
-            return reported.Count((string listener) => string.Equals(listener, "[::1]:80", StringComparison.Ordinal)) == 1;
+            return reported.Count(listener => string.Equals(listener, "[::1]:80", StringComparison.Ordinal)) == 1;
         }
         return false;
     }
