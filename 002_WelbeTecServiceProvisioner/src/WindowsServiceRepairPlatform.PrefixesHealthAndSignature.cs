@@ -453,7 +453,7 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
         SignatureEvidence signatureEvidence = InspectSignature(bundle.ServicePath);
         // The subject is trusted only when the installed service binary is validly signed by a
         // certificate whose thumbprint is pinned in the manifest.
-        if (!signatureEvidence.Valid || signatureEvidence.Thumbprint == null || string.IsNullOrWhiteSpace(signatureEvidence.Publisher) || !(bundle.Manifest.PublisherThumbprints.Contains(signatureEvidence.Thumbprint, StringComparer.OrdinalIgnoreCase)))
+        if (!signatureEvidence.Valid || signatureEvidence.Thumbprint == null || string.IsNullOrWhiteSpace(signatureEvidence.Publisher) || !bundle.Manifest.PublisherThumbprints.Contains(signatureEvidence.Thumbprint, StringComparer.OrdinalIgnoreCase))
         {
             trustedPublisherSubject = null;
             return null;
