@@ -510,13 +510,8 @@ internal sealed partial class WindowsServiceRepairPlatform : IServiceRepairPlatf
             // The subject is passed through Safe with 256 as the size argument.
             return new SignatureEvidence(true, thumbprint, Safe(x509Certificate.Subject, 256));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            if (ex is OutOfMemoryException)
-            {
-                throw;
-            }
-
             return new SignatureEvidence(false, null, null);
         }
     }
